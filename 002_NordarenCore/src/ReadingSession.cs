@@ -21,4 +21,6 @@ public sealed class ReadingException : Exception
     /// text.
     /// </summary>
     public ReadingProblem Problem { get; }
+
+    public ReadingException(ReadingProblem problem, string? message = null) : base(message) => Problem = problem;
 }

@@ -1,0 +1,11 @@
+namespace Nordaren.Core;
+
+/// <summary>
+/// What a block of screen text is.
+/// </summary>
+public enum BlockRole
+{
+    Paragraph,
+    Heading,
+    Other,
+}

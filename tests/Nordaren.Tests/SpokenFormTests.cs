@@ -1,0 +1,41 @@
+using Nordaren.Core;
+
+namespace Nordaren.Tests;
+
+// SpeechCleanup.Enabled is shared state, so every test that chunks text sits in this one collection.
+[Collection("SpeechCleanup")]
+public class SpokenFormTests
+{
+    [Fact]
+    public void ChunksLoseReferenceMarkersWithoutSplittingTheSentence()
+    {
+        var chunks = TextSegmenter.Chunks("Einstein[1]'s theory ends.[2][3] Next one.");
+        Assert.Equal("Einstein's theory ends. Next one.", string.Join(" ", chunks.Select(c => c.Text)));
+    }
+
+    [Theory]
+    [InlineData(true, "Great 👍 news ----- today ★", "Great news today")]
+    [InlineData(true, "so 𝑠𝑖𝑛 of 𝛼", "so sin of α")]
+    [InlineData(false, "Great 👍 news", "Great 👍 news")]
+    public void SpokenFormCleansSymbolsOnlyWhileEnabled(bool enabled, string text, string spoken)
+    {
+        SpeechCleanup.Enabled = enabled;
+        try { Assert.Equal(spoken, TextSegmenter.SpeechNormalized(text)); }
+        finally { SpeechCleanup.Enabled = true; }
+    }
+
+    [Theory]
+    [InlineData("It fell to −3 today", "It fell to negative 3 today")]
+    [InlineData("Add 3/4 cup and ½ spoon", "Add 3 quarters cup and 1 half spoon")]
+    [InlineData("Area is 5 m²", "Area is 5 m squared")]
+    [InlineData("Due 1/2/2024 at 10", "Due 1/2/2024 at 10")]
+    public void SpokenFormSaysNumberForms(string text, string spoken)
+        => Assert.Equal(spoken, TextSegmenter.SpeechNormalized(text));
+
+    [Fact]
+    public void ReadingStartsAtTheWordUnderThePointer()
+    {
+        const string text = "Hello world. Second sentence here.";
+        Assert.Equal([13, 6, 0], new[] { 12, 8, 3 }.Select(at => AnchorResolver.Resolve(text, at)));
+    }
+}
