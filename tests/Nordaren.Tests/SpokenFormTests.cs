@@ -1,9 +1,11 @@
 using Nordaren.Core;
 
+// SpeechCleanup.Enabled, Pronunciations.Rules and the service address are shared state, so tests run one
+// at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Nordaren.Tests;
 
-// SpeechCleanup.Enabled is shared state, so every test that chunks text sits in this one collection.
-[Collection("SpeechCleanup")]
 public class SpokenFormTests
 {
     [Fact]
