@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -136,7 +137,7 @@ internal sealed class AppController : IDisposable
                 : !trial
                     ? "This month's premium voice time is used up. Windows' voice reads until it renews" + RenewsText + ", or buy extra hours on the Voices page."
                     : $"{(License.EverBoughtHours ? "Your premium voice time is" : "Your free premium minutes are")} used up. Windows' voice reads from now on. "
-                      + $"Add an hour from {Plans.ExtraPacks[0].Label} on the Voices page, or Plus gives you 5 hours every month.";
+                      + $"Add an hour from {Plans.ExtraPacks[0].Price} on the Voices page, or Plus gives you 5 hours every month.";
             PremiumStatus = text;
             // Only a used-up trial gets the window-worthy TrialNotice. Every other failure is an
             // ordinary notice.
@@ -222,8 +223,8 @@ internal sealed class AppController : IDisposable
     {
         var installed = justInstalled ?? Updates.JustInstalled;
         if (FreeMinutesStart.Decide(License.CanStartTrial,
-                                    installed: installed,
-                                    alreadyStarted: Settings.FreeMinutesAutoStarted) != FreeMinutesStart.Step.StartNow)
+                                    justInstalled: installed,
+                                    startedBefore: Settings.FreeMinutesAutoStarted) != FreeMinutesStart.Step.Start)
         {
             return;
         }
@@ -268,7 +269,7 @@ internal sealed class AppController : IDisposable
         // extra characters were bought on top of the trial.
         if (!License.OnTrial || License.Premium is not { } p || License.PremiumUsedUp || p.ExtraChars >= 300) return;
         var minutesLeft = p.MinutesLeft;
-        var pack = Plans.ExtraPacks[0].Label;
+        var pack = Plans.ExtraPacks[0].Price;
         // Tiers are checked from smallest to largest, and only the first one reached is used. With
         // 3 minutes left, tier 1 is skipped (3 ≥ 2), and tier 5 fires if it has not been noticed
         // yet. Tier 10 is then never reached on that call.
@@ -542,14 +543,14 @@ internal sealed class AppController : IDisposable
         // saving.
         if (found.Docs is { } docs) { (found, _) = await GoogleDocs.ReadFromScreenAsync(found, docs, pointer, false); }
         // the same rescue as reading aloud: a PDF with nothing highlighted through UIA is asked on the screen
-        if (found.Pdf is { } pdf && found.Selection.Outcome == SelectionOutcome.NoSelection
+        if (found.Pdf is { } pdf && found.Selection.Outcome == SelectionOutcome.UseCursor
             && await EdgePdf.HighlightAsync(pdf, () => _textWorker.Run(a => EdgePdf.VisibleText(a, pdf))) is { } seen)
         { found = found with { Selection = SelectionDecision.Read(seen) }; }
         // Only a highlight that was actually read and is not empty is saved. A refused field gets
         // its own message.
-        if (found.Selection.Outcome != SelectionOutcome.Read || found.Selection.Text is not { Length: > 0 } text)
+        if (found.Selection.Outcome != SelectionOutcome.ReadSelection || found.Selection.Text is not { Length: > 0 } text)
         {
-            Notice?.Invoke(found.Selection.Outcome == SelectionOutcome.Refused
+            Notice?.Invoke(found.Selection.Outcome == SelectionOutcome.RefusePassword
                 ? "Passwords are never saved." : "Highlight some text first, then press the save shortcut again.");
             return;
         }
@@ -653,23 +654,23 @@ internal sealed class AppController : IDisposable
         {
             switch (action.Kind)
             {
-                case GestureActionKind.StartOnHold:
+                case GestureActionKind.Begin:
                     Activate(action.Gated, at);
                     // A gated start arms a timer for the hold threshold. When it fires, the
                     // gesture decides whether the hold was long enough to open the gate.
                     if (action.Gated) { After(_gesture.HoldThreshold, () => Perform(_gesture.HoldTimerFired(Native.NowSeconds))); }
                     break;
-                case GestureActionKind.GateOpen:
+                case GestureActionKind.OpenGate:
                     OpenGate();
                     break;
-                case GestureActionKind.GateClosed:
+                case GestureActionKind.Stop:
                     // Closing the gate stops an open reading. A reading that never opened, or that
                     // was paused for a tap, is cancelled quietly so nothing is announced.
                     if (_gateOpen && !_pausedForTap) { Stop(); }
                     else { CancelQuietly(); }
                     _pausedForTap = false;
                     break;
-                case GestureActionKind.PauseOnTap:
+                case GestureActionKind.HoldForSecondTap:
                     _pausedForTap = true;
                     // A tap during Preparing holds the reading at its start, because there is
                     // nothing playing yet to pause.
@@ -679,7 +680,7 @@ internal sealed class AppController : IDisposable
                     // SecondTapWindowExpired.
                     After(_gesture.DoubleTapWindow, () => ExpireSecondTapWindow(retries: 3));
                     break;
-                case GestureActionKind.Resume:
+                case GestureActionKind.ContinueLatched:
                     Usage.Feature("doubleTap");
                     _pausedForTap = false;
                     // A second tap that resumes also opens a shut gate, so a gated start that was
@@ -820,7 +821,7 @@ internal sealed class AppController : IDisposable
             if (generation != Session.Generation || Session.State != ReadingState.Preparing) { return; }
         }
         // a PDF in Edge with nothing highlighted through UIA: the highlight is looked for on the screen
-        if (found.Pdf is { } pdf && found.Selection.Outcome == SelectionOutcome.NoSelection)
+        if (found.Pdf is { } pdf && found.Selection.Outcome == SelectionOutcome.UseCursor)
         {
             var seen = await EdgePdf.HighlightAsync(pdf, () => _textWorker.Run(a => EdgePdf.VisibleText(a, pdf)));
             if (generation != Session.Generation || Session.State != ReadingState.Preparing) { return; }
@@ -856,16 +857,16 @@ internal sealed class AppController : IDisposable
         string? problem = null;
         switch (found.Selection.Outcome)
         {
-            case SelectionOutcome.Read:
+            case SelectionOutcome.ReadSelection:
                 spoken = found.Selection.Text;
                 break;
-            case SelectionOutcome.Refused:
+            case SelectionOutcome.RefusePassword:
                 problem = "Passwords are never read aloud.";
                 break;
-            case SelectionOutcome.Unsupported:
+            case SelectionOutcome.RefuseUnreadable:
                 problem = "This app doesn't share what's highlighted. Point at the text instead.";
                 break;
-            case SelectionOutcome.NoSelection:
+            case SelectionOutcome.UseCursor:
                 spoken = found.PointerText;
                 if (spoken is null)
                 {
@@ -912,7 +913,7 @@ internal sealed class AppController : IDisposable
         }
         Log.Info($"find: {found.How} in {found.AppName}, {SizeBucket(spoken?.Length ?? 0)}, {chunks.Count} sentences, {elapsed} ms "
             + $"(lookup started {lookupStartedMs} ms after the key; {found.Phases})");
-        var fromSelection = found.Selection.Outcome == SelectionOutcome.Read;
+        var fromSelection = found.Selection.Outcome == SelectionOutcome.ReadSelection;
         var appName = AppNames.Friendly(found.AppName);
         Diagnose(found.AppName, $"{(fromSelection ? "highlight" : "mouse")} · {found.How} · {SizeBucket(spoken?.Length ?? 0)} · {chunks.Count} sentences · {elapsed} ms");
         Last = new LastReading(DateTime.Now, appName,
@@ -1023,7 +1024,7 @@ internal sealed class AppController : IDisposable
     /// </summary>
     private string UsagePlan => License.Status switch
     {
-        PlanStatus.Subscribed => License.PlanName.Contains("Max", StringComparison.Ordinal) ? "max" : "plus",
+        PlanStatus.Subscribed => License.PlanName?.Contains("Max", StringComparison.Ordinal) == true ? "max" : "plus",
         PlanStatus.Lapsed => "lapsed",
         _ => License.OnTrial ? "trial" : "free",
     };

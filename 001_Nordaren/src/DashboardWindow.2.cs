@@ -90,7 +90,7 @@ public partial class DashboardWindow
         });
         if (note != null) box.Children.Add(Text(note, 12, brush: "CoralText"));
 
-        StackPanel pair = Row(Prominent(monthly.Label, () => Open(monthly.Url), prominent: false),
+        StackPanel pair = Row(Prominent(monthly.Label, () => Open(monthly.Url), large: false),
             Bordered($"{yearly.Label} ({monthsFree} months free)", () => Open(yearly.Url)));
         pair.Margin = new Thickness(0, 8, 0, 0);
         box.Children.Add(pair);
@@ -116,7 +116,7 @@ public partial class DashboardWindow
     {
         _app = app;
         InitializeComponent();
-        AppIcon.Show(Logo, 22);
+        Nordaren.AppIcon.Show(Logo, 22);
 
         // Most of it won't fit on a small screen, so the window can be shorter and narrower than designed for.
         System.Windows.Rect usable = System.Windows.SystemParameters.WorkArea;
@@ -141,10 +141,10 @@ public partial class DashboardWindow
         VoiceBox.ItemsSource = _voices;
         SettingsVoiceBox.ItemsSource = _voices;
 
-        ReadKeyBox.ItemsSource = ShortcutItems(HotkeyCombo.ReadPresets);
-        SaveKeyBox.ItemsSource = ShortcutItems(HotkeyCombo.SavePresets);
-        PauseKeyBox.ItemsSource = ShortcutItems(HotkeyCombo.PausePresets);
-        StopKeyBox.ItemsSource = ShortcutItems(HotkeyCombo.StopPresets);
+        ReadKeyBox.ItemsSource = ShortcutChoices(HotkeyCombo.ReadPresets);
+        SaveKeyBox.ItemsSource = ShortcutChoices(HotkeyCombo.SavePresets);
+        PauseKeyBox.ItemsSource = ShortcutChoices(HotkeyCombo.PausePresets);
+        StopKeyBox.ItemsSource = ShortcutChoices(HotkeyCombo.StopPresets);
         PaceFirst.Text = PacePresets.Label(PacePresets.All[0]);
         PaceLast.Text = PacePresets.Label(PacePresets.All[^1]);
         NeverRead.Text = $"Never read (always on): password managers and Windows sign-in, {ExclusionPolicy.DefaultExcluded.Count} apps. " +
@@ -156,7 +156,7 @@ public partial class DashboardWindow
         foreach (var (item, hint) in navs) { item.MouseEnter += (_, _) => hint.Visibility = Visibility.Visible;
                                              item.MouseLeave += (_, _) => hint.Visibility = Visibility.Collapsed; }
 
-        PreviewKeyDown += WindowKeyDown;
+        PreviewKeyDown += PageShortcut_KeyDown;
 
         LoadSettings();
         // Cleared only after the settings are in the controls, so the change handlers that fire
@@ -197,7 +197,7 @@ public partial class DashboardWindow
         }
     }
 
-    internal static string KeyLabel(HoldKeyChoice? choice) => HoldKeyHook.Label(choice);
+    internal static string KeyLabel(HoldKeyChoice? choice) => HoldKeyHook.Label(choice ?? HoldKeyHook.DefaultChoice);
     /// <summary>What you press to have it read: the hold key if it's on, else the read shortcut,
     /// else the default shortcut.</summary>
     private string ReadingKey => _app.Settings.HoldKeyEnabled
@@ -228,11 +228,11 @@ public partial class DashboardWindow
 
     private void Nav_Checked(object sender, RoutedEventArgs e)
     {
-        HomePage.Visibility = PageVisibility(NavHome);
-        QueuePage.Visibility = PageVisibility(NavQueue);
-        VoicesPage.Visibility = PageVisibility(NavVoices);
-        PronunciationPage.Visibility = PageVisibility(NavPronunciation);
-        SettingsPage.Visibility = PageVisibility(NavSettings);
+        HomePage.Visibility = VisibleWhenChecked(NavHome);
+        QueuePage.Visibility = VisibleWhenChecked(NavQueue);
+        VoicesPage.Visibility = VisibleWhenChecked(NavVoices);
+        PronunciationPage.Visibility = VisibleWhenChecked(NavPronunciation);
+        SettingsPage.Visibility = VisibleWhenChecked(NavSettings);
         // The speeds are measured only when the Voices page is shown, not at every navigation.
         if (NavVoices.IsChecked == true) MeasurePaceAsync();
     }

@@ -366,4 +366,132 @@ public partial class DashboardWindow : Window
     {
         if (ChooseProgram() is { } pick) AddAppVoice(pick.Name, pick.Id);
     }
+
+    /// <summary>Puts the saved settings into the pace controls and the Settings page.</summary>
+    private void LoadSettings()
+    {
+        var s = _app.Settings;
+        // Restored rather than cleared, as in RefreshVoices, so a load inside another keeps the flag.
+        bool was = _loading;
+        _loading = true;
+        PaceSlider.Value = (int)s.PaceValue;
+        // Each pace says how fast the current voice reads at it, once that has been measured.
+        var paces = PacePresets.All.Select(p => new Choice<PacePreset>(p,
+            _wpm.TryGetValue((CurrentVoiceId, p), out int wpm) ? $"{p.Label()} · {wpm} words a minute" : p.Label())).ToList();
+        // Swapped only when a label changed, so an open list isn't closed by every refresh.
+        if (PaceBox.ItemsSource is not List<Choice<PacePreset>> shown || !shown.SequenceEqual(paces)) PaceBox.ItemsSource = paces;
+        PaceBox.SelectedIndex = Array.IndexOf(PacePresets.All, s.PaceValue);
+
+        HoldKeySwitch.IsChecked = s.HoldKeyEnabled;
+        HoldKeySwitch.Content = "Hold " + s.HoldKeyLabel + " to read";
+        if (!_choosingKey) ChooseKeyButton.Content = ChooseKeyTitle;
+        InstantStartSwitch.IsChecked = s.InstantStart;
+        ShortcutSwitch.IsChecked = s.ShortcutEnabled;
+        // "None" stands for the read shortcut being off.
+        SelectChoice(ReadKeyBox, s.ShortcutEnabled ? s.ReadHotkey : null);
+        SelectChoice(SaveKeyBox, s.SaveHotkey);
+        SelectChoice(PauseKeyBox, s.PauseHotkey);
+        SelectChoice(StopKeyBox, s.StopHotkey);
+
+        LightUpNote.Text = LightUpCaption;
+        WordAndSentence.IsChecked = s.ShadeSentence;
+        WordOnly.IsChecked = !s.ShadeSentence;
+        // Left alone while it's being typed in, or a refresh would undo the typing.
+        if (!ExclusionsBox.IsKeyboardFocusWithin) ExclusionsBox.Text = string.Join(Environment.NewLine, s.Exclusions);
+        ShareUsageSwitch.IsChecked = s.ShareUsageStats;
+        SharePronunciationsSwitch.IsChecked = s.SharePronunciations;
+        SignInSwitch.IsChecked = StartAtSignIn.IsOn;
+        _loading = was;
+    }
+
+    /// <summary>The switches of Settings and Pronunciation, read together as QuickSwitch_Click does, so
+    /// one handler serves them all.</summary>
+    private void Switch_Click(object sender, RoutedEventArgs e)
+    {
+        var s = _app.Settings;
+        s.HoldKeyEnabled = HoldKeySwitch.IsChecked == true;
+        s.InstantStart = InstantStartSwitch.IsChecked == true;
+        s.ShortcutEnabled = ShortcutSwitch.IsChecked == true;
+        s.ShareUsageStats = ShareUsageSwitch.IsChecked == true;
+        s.SharePronunciations = SharePronunciationsSwitch.IsChecked == true;
+        s.UseSharedPronunciations = UseSharedSwitch.IsChecked == true;
+        s.Save();
+        _app.ApplySettings();
+    }
+
+    private void ShortcutBox_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading) return;
+        var s = _app.Settings;
+        // "None" for reading turns the read shortcut off, as its switch does, and keeps the last
+        // combination for when it comes back on; the other three are simply unassigned.
+        s.ShortcutEnabled = SelectedChoice(ReadKeyBox) is not null;
+        s.ReadHotkey = SelectedChoice(ReadKeyBox) ?? s.ReadHotkey;
+        s.SaveHotkey = SelectedChoice(SaveKeyBox);
+        s.PauseHotkey = SelectedChoice(PauseKeyBox);
+        s.StopHotkey = SelectedChoice(StopKeyBox);
+        s.Save();
+        _app.ApplySettings();
+    }
+
+    private void Exclusions_LostFocus(object sender, RoutedEventArgs e)
+    {
+        var typed = ExclusionsBox.Text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+        // Leaving the box unchanged applies nothing, so a taken shortcut isn't announced again.
+        if (typed.SequenceEqual(_app.Settings.Exclusions)) return;
+        _app.Settings.Exclusions = typed;
+        _app.Settings.Save();
+        _app.ApplySettings();
+    }
+
+    private void SignIn_Click(object sender, RoutedEventArgs e) => StartAtSignIn.Set(SignInSwitch.IsChecked == true);
+
+    private void ClearHistory_Click(object sender, RoutedEventArgs e) => _app.Stats.ClearHistory();
+
+    /// <summary>The Pronunciation page: your own fixes, and whether those other readers share are used.</summary>
+    private void RefreshPronunciation()
+    {
+        var s = _app.Settings;
+        UseSharedSwitch.IsChecked = s.UseSharedPronunciations;
+        FixList.Children.Clear();
+        if (s.Pronunciations.Count == 0)
+            FixList.Children.Add(new TextBlock { Text = "No fixes yet.", Style = (Style)FindResource("Secondary"), Margin = new Thickness(0, 8, 0, 8) });
+        for (int i = 0; i < s.Pronunciations.Count; i++)
+        {
+            var rule = s.Pronunciations[i];
+            if (i > 0) FixList.Children.Add(new Border { Style = (Style)FindResource("RowRule") });
+            var row = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
+            row.Children.Add(Docked(IconButton("\uE74D", "Remove " + rule.Word, () =>
+            {
+                _app.Settings.Pronunciations.RemoveAll(r => r.Id == rule.Id);
+                _app.Settings.Save();
+                _app.ApplySettings();
+            }), Dock.Right));
+            row.Children.Add(new TextBlock { Text = rule.Word + "  →  " + rule.SayAs, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            FixList.Children.Add(row);
+        }
+    }
+
+    /// <summary>Says the word as the fix would have it, before it is added.</summary>
+    private void TryFix_Click(object sender, RoutedEventArgs e) => _app.Say(FixSayAs.Text);
+
+    private void AddFix_Click(object sender, RoutedEventArgs e)
+    {
+        var rule = new PronunciationRule(FixWord.Text.Trim(), FixSayAs.Text.Trim());
+        if (rule.Word.Length == 0 || rule.SayAs.Length == 0) return;
+        var s = _app.Settings;
+        // A new fix for a word replaces the old one; two would both apply, and the older one first.
+        s.Pronunciations.RemoveAll(r => string.Equals(r.Word.Trim(), rule.Word, StringComparison.OrdinalIgnoreCase));
+        s.Pronunciations.Add(rule);
+        s.Save();
+        _app.ApplySettings();
+        if (s.SharePronunciations)
+        {
+            Feedback.Suggest(s.InstallId, rule);
+            // Fetched again now rather than tomorrow, as RefreshSharedPronunciationsAsync expects after a fix is sent.
+            _ = _app.RefreshSharedPronunciationsAsync(force: true);
+        }
+        FixWord.Clear();
+        FixSayAs.Clear();
+    }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -108,6 +109,9 @@ public partial class DashboardWindow : Window
             }
             return Name;
         }
+
+        /// <summary>Whether the detail names this language, as "English (United States)".</summary>
+        public bool HasLanguage(string language) => Detail == language;
     }
 
     // One record is one option in a ComboBox; ToString() gives the box the text to show.

@@ -60,7 +60,7 @@ public partial class DashboardWindow
                         ? License.Premium?.ExtraChars > 0
                             ? "Windows’ voice takes over when your free minutes and hours are used up."
                             : "Windows’ voice takes over when the free minutes are used up."
-                        : "Windows’ voice takes over when this month's time is used up.", 12, color: "TextSecondary"),
+                        : "Windows’ voice takes over when this month's time is used up.", 12, brush: "TextSecondary"),
                 },
             };
             // Uses Click rather than Checked/Unchecked so setting IsChecked while building the
@@ -139,20 +139,20 @@ public partial class DashboardWindow
                     : 5;
                 group.Children.Add(Text(
                     $"Extra hours never expire. They're used after your {included} included hours run out.",
-                    12, color: "TextSecondary"));
+                    12, brush: "TextSecondary"));
             }
             // A non-null PremiumStatus is shown as a warning with its own text, for example when
             // premium reading is paused.
             if (_app.PremiumStatus is { } paused)
             {
-                var warning = Text("⚠ " + paused, 13, color: "CoralText");
+                var warning = Text("⚠ " + paused, 13, brush: "CoralText");
                 warning.Margin = new Thickness(0, 8, 0, 0);
                 group.Children.Add(warning);
             }
             // With no voices yet, the text is empty when there is no Route and says the voices are
             // loading otherwise.
             if (_premiumVoices.Count == 0)
-                group.Children.Add(Text(License.Route is null ? "" : "Loading the voices…", 12, color: "TextSecondary"));
+                group.Children.Add(Text(License.Route is null ? "" : "Loading the voices…", 12, brush: "TextSecondary"));
             foreach (var v in _premiumVoices)
             {
                 group.Children.Add(new Border { Style = (Style)FindResource("RowRule") });
@@ -165,20 +165,20 @@ public partial class DashboardWindow
             group.Children.Add(Text(
                 "Natural ElevenLabs voices, 5 hours a month, included with Plus. No ElevenLabs account needed.",
                 14,
-                color: "TextSecondary"));
+                brush: "TextSecondary"));
             if (License.CanStartTrial)
             {
                 var start = Prominent(
                     _startingTrial ? "Starting…" : "Try premium voices free · 30 minutes",
                     StartTrial);
                 start.IsEnabled = !_startingTrial;
-                var note = Text("No card, no sign-up.", 12, color: "TextSecondary");
+                var note = Text("No card, no sign-up.", 12, brush: "TextSecondary");
                 note.VerticalAlignment = VerticalAlignment.Center;
                 var row = Row(start, note);
                 row.Margin = new Thickness(0, 10, 0, 0);
                 group.Children.Add(row);
                 if (_trialProblem is not null)
-                    group.Children.Add(Text(_trialProblem, 12, color: "CoralText"));
+                    group.Children.Add(Text(_trialProblem, 12, brush: "CoralText"));
             }
             AddHours(group, prominent: false);
             AddVoicesToHear(group, License.CanStartTrial
@@ -192,7 +192,7 @@ public partial class DashboardWindow
         });
         var privacy = Text(
             "While a premium voice is on, the text you listen to is sent to ElevenLabs (through our server) to "
-            + "make the audio. Nothing is stored.", 12.5, color: "TextSecondary");
+            + "make the audio. Nothing is stored.", 12.5, brush: "TextSecondary");
         privacy.Margin = new Thickness(4, 8, 0, 0);
         PremiumSection.Children.Add(privacy);
     }
@@ -219,7 +219,7 @@ public partial class DashboardWindow
         group.Children.Add(buy);
         group.Children.Add(Text(
             "Hours never expire, and need no subscription. Your free minutes are used first.",
-            12, color: "TextSecondary"));
+            12, brush: "TextSecondary"));
     }
 
     /// <summary>
@@ -229,7 +229,7 @@ public partial class DashboardWindow
     {
         if (_premiumVoices.Count == 0)
             return;
-        var note = Text(intro, 12.5, color: "TextSecondary");
+        var note = Text(intro, 12.5, brush: "TextSecondary");
         note.Margin = new Thickness(0, 14, 0, 4);
         group.Children.Add(note);
         foreach (var v in _premiumVoices)
@@ -289,7 +289,7 @@ public partial class DashboardWindow
                                 Text = v.Short,
                                 FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal,
                             },
-                            Text(v.Detail, 12, color: "TextSecondary"),
+                            Text(v.Detail, 12, brush: "TextSecondary"),
                         },
                     },
                 },
@@ -326,15 +326,15 @@ public partial class DashboardWindow
             // The renewal date is formatted in the user's culture; without a date the plan reads
             // as Active.
             header.Children.Add(Docked(
-                Text(License.SubscriptionRenews is { } renews ? "Renews " + renews.ToString("MMM d, yyyy", System.Globalization.CultureInfo.CurrentCulture) : "Active", 14, color: "TextSecondary"),
+                Text(License.SubscriptionRenews is { } renews ? "Renews " + renews.ToString("MMM d, yyyy", System.Globalization.CultureInfo.CurrentCulture) : "Active", 14, brush: "TextSecondary"),
                 Dock.Right));
             // Assumes PlanName is set whenever the subscription is active.
             header.Children.Add(new System.Windows.Controls.TextBlock { Text = License.PlanName!, FontWeight = FontWeights.SemiBold });
             group.Children.Add(header);
 
             if (License.PaymentDue)
-                group.Children.Add(Text("Payment failed: update your card with Manage subscription, or premium voices will stop.", 13, color: "CoralText"));
-            var signed = Text("Signed in as " + License.Email, 12, color: "TextSecondary");
+                group.Children.Add(Text("Payment failed: update your card with Manage subscription, or premium voices will stop.", 13, brush: "CoralText"));
+            var signed = Text("Signed in as " + License.Email, 12, brush: "TextSecondary");
             signed.Margin = new Thickness(0, 4, 0, 8);
             group.Children.Add(signed);
             var actions = new DockPanel();
@@ -393,7 +393,7 @@ public partial class DashboardWindow
                         Text(
                             $"{(others > 0 ? "Home adds " + (others == 1 ? "1 other computer" : $"{others} other computers") + " with this key. " : "")}"
                             + "Your words and minutes per day go to nordaren.example with your key, never what you read or "
-                            + "which apps. Off: this computer's numbers are deleted there.", 12, color: "TextSecondary"),
+                            + "which apps. Off: this computer's numbers are deleted there.", 12, brush: "TextSecondary"),
                     },
                 },
             };
@@ -409,12 +409,12 @@ public partial class DashboardWindow
             // plan offers follow either way.
             if (License.IsLapsed)
             {
-                group.Children.Add(Text("Your " + License.PlanName + " subscription has ended. Windows voices still work; renew for premium voices.", 14, color: "CoralText"));
+                group.Children.Add(Text("Your " + License.PlanName + " subscription has ended. Windows voices still work; renew for premium voices.", 14, brush: "CoralText"));
             }
             else
             {
                 var free = new DockPanel();
-                free.Children.Add(Docked(Text("Windows voices, unlimited", 14, color: "TextSecondary"), Dock.Right));
+                free.Children.Add(Docked(Text("Windows voices, unlimited", 14, brush: "TextSecondary"), Dock.Right));
                 free.Children.Add(new System.Windows.Controls.TextBlock { Text = "Free plan" });
                 group.Children.Add(free);
             }
@@ -470,7 +470,7 @@ public partial class DashboardWindow
                 recover.Children.Add(email);
                 group.Children.Add(recover);
                 if (_recoverMessage is not null)
-                    group.Children.Add(Text(_recoverMessage, 12, color: "TextSecondary"));
+                    group.Children.Add(Text(_recoverMessage, 12, brush: "TextSecondary"));
             }
             else
             {
@@ -494,7 +494,7 @@ public partial class DashboardWindow
             "Windows voices are free and unlimited for everyone. Plus adds 5 hours a month of premium voices, Max 15; "
             + "anyone can add hours on the Voices page, with no subscription. Your key is checked on this PC; the app "
             + "asks the server only whether the subscription is active and how much premium time is left.",
-            12.5, color: "TextSecondary");
+            12.5, brush: "TextSecondary");
         fine.Margin = new Thickness(4, 8, 0, 0);
         SubscriptionSection.Children.Add(fine);
     }

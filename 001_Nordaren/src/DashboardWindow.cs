@@ -227,7 +227,7 @@ public partial class DashboardWindow : Window
             : extraMinutes > 0
                 ? "While it’s on, the text being read is sent to make the voice; nothing is stored. Your free minutes are used first, then the hours you bought. They never expire."
                 : $"While it’s on, the text being read is sent to make the voice; nothing is stored. When the free minutes run out, Windows’ own voice takes over. Add hours from {buy}, or Plus gives you 5 hours of premium voices every month.",
-            13.5, color: "TextSecondary");
+            13.5, brush: "TextSecondary");
         note.Margin = new Thickness(0, 10, 0, 0);
         text.Children.Add(note);
         var links = Row(Prominent("Get Plus · $9.99 a month",
@@ -287,7 +287,7 @@ public partial class DashboardWindow : Window
             lapsed
                 ? "Your Windows voices still work, free forever. Renew Plus for 5 hours a month of Wyatt, Alicia, Sawyer and the other premium voices."
                 : "Plus adds natural ElevenLabs voices like Wyatt, Alicia and Sawyer: 5 hours a month. Your Windows voices stay free forever.",
-            13.5, color: "TextSecondary");
+            13.5, brush: "TextSecondary");
         note.Margin = new Thickness(0, 10, 0, 0);
         text.Children.Add(note);
 
@@ -300,7 +300,7 @@ public partial class DashboardWindow : Window
             // against a second click.
             trial.IsEnabled = !_startingTrial;
             var troubleNote = Text("No card, no sign-up. While it's on, the text being read is sent to make the voice; nothing is stored.",
-                12, color: "TextSecondary");
+                12, brush: "TextSecondary");
             troubleNote.MaxWidth = 330; // wraps
             troubleNote.VerticalAlignment = VerticalAlignment.Center;
             var trialRow = Row(trial, troubleNote);
@@ -309,7 +309,7 @@ public partial class DashboardWindow : Window
             // A trial error is shown under the trial row until the next attempt clears it.
             if (_trialProblem != null)
             {
-                text.Children.Add(Text(_trialProblem, 12, color: "CoralText"));
+                text.Children.Add(Text(_trialProblem, 12, brush: "CoralText"));
             }
         }
 
@@ -331,7 +331,7 @@ public partial class DashboardWindow : Window
         var name = Text(playing ? "Playing Wyatt…" : "Hear Wyatt", 13.5, FontWeights.SemiBold, "TextPrimary");
         name.HorizontalAlignment = HorizontalAlignment.Center;
         name.Margin = new Thickness(0, 10, 0, 0);
-        var length = Text("10-second sample", 12, color: "TextSecondary");
+        var length = Text("10-second sample", 12, brush: "TextSecondary");
         length.HorizontalAlignment = HorizontalAlignment.Center;
         var play = new Button
         {
@@ -456,7 +456,7 @@ public partial class DashboardWindow : Window
             {
                 detail.Add("Payment failed: update your card with Manage subscription in Settings.");
             }
-            var info = Text(string.Join(" ", detail), 12, color: "TextSecondary");
+            var info = Text(string.Join(" ", detail), 12, brush: "TextSecondary");
             info.Margin = new Thickness(0, 8, 0, 0);
             slot.Children.Add(info);
         }

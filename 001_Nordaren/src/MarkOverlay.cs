@@ -32,6 +32,27 @@ internal sealed class MarkOverlay : Window
     internal nint Handle => _hwnd;
     internal (IReadOnlyList<ScreenRect> Lines, IReadOnlyList<ScreenRect> Word) Drawn { get; private set; }
 
+    public MarkOverlay()
+    {
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        ShowInTaskbar = false;
+        ShowActivated = false;
+        Topmost = true;
+        ResizeMode = ResizeMode.NoResize;
+        Focusable = false;
+        // The same coral as the notices: a faint shade for the sentence, and the word lit over it
+        // at 40% so the text still shows through.
+        _sentence = new Path { Fill = new SolidColorBrush(Color.FromArgb(0x26, 242, 107, 91)) };
+        _word = new Path { Fill = new SolidColorBrush(Color.FromArgb(0x66, 242, 107, 91)) };
+        _canvas = new Canvas { Children = { _sentence, _word } };
+        Content = _canvas;
+        // The handle comes inside the first Show, before the window appears: its styles are set
+        // and ShowMarks can place it right away.
+        SourceInitialized += OnLoaded;
+    }
+
     private void OnLoaded(object sender, EventArgs e)
     {
         _hwnd = new WindowInteropHelper(this).Handle;

@@ -151,7 +151,7 @@ sealed class PlayerWindow : Window
 
         // Transport controls only make sense once there is something to step through, so they stay
         // collapsed while preparing and idle; Stop stays available except when idle.
-        _transport.Visibility = state is ReadingState.Playing or ReadingState.Paused
+        _transport.Visibility = state is ReadingState.Speaking or ReadingState.Paused
             ? Visibility.Visible : Visibility.Collapsed;
         // The tag is swapped by resource key so the shape tracks theme changes the same way the
         // initial icon does.

@@ -60,7 +60,7 @@ internal sealed class ReadingMarker : IDisposable
     /// One tracker setup shared by the constructor-time field and Clear, so both start from the
     /// same values.
     /// </summary>
-    internal static MarkTracker NewTracker() => new(agreed: 4, stillFor: TimeSpan.FromSeconds(0.9));
+    internal static MarkTracker NewTracker() => new(quietChecks: 4, afterInput: TimeSpan.FromSeconds(0.9));
 
     PictureBoard? _board;
     public nint PictureWindow { get; set; }
@@ -569,7 +569,7 @@ internal sealed class ReadingMarker : IDisposable
             return;
         }
 
-        if (board.RefreshWindow() is var change && change is (PictureBoard.WindowChange.Moved or PictureBoard.WindowChange.Shifted))
+        if (board.RefreshWindow() is var change && change is (PictureBoard.WindowChange.Moved or PictureBoard.WindowChange.Resized))
         {
             // The window moved: the words are placed again from the last reading and have to be seen again before they are shown.
             if (_pictureShown)
@@ -755,7 +755,7 @@ internal sealed class ReadingMarker : IDisposable
             var wasHidden = _tracker.Hidden;
             switch (_tracker.Check(t.Result))
             {
-                case MarkTracker.Step.Continue:
+                case MarkTracker.Step.Keep:
                     _ticks++;
                     // Every third tick of an unchanged signature the uncovered parts are worked
                     // out again and drawn only when they differ from what is shown.
@@ -775,7 +775,7 @@ internal sealed class ReadingMarker : IDisposable
 
                     Overlay.HideMarks();
                     break;
-                case MarkTracker.Step.Relocate:
+                case MarkTracker.Step.Refresh:
                     Ask(s);
                     break;
             }

@@ -34,7 +34,7 @@ internal static class ScreenReading
         { 50000, 50031, 50002, 50013, 50004, 50003, 50021, 50010, 50015, 50016, 50014, 50037, 50019 };
 
     public static bool MayRescue(TextFound found) =>
-        Enabled && found is { Selection.Outcome: SelectionOutcome.Failed, PointerText: null, Docs: null } &&
+        Enabled && found is { Selection.Outcome: SelectionOutcome.UseCursor, PointerText: null, Docs: null } &&
         Rescued.Contains(found.How);
 
     /// <summary>The window under the pointer and what must stay out of its reading: whatever
@@ -129,7 +129,7 @@ internal static class ScreenReading
 
     /// <summary>Text of the paragraph at the point, or why there is none. Picture marks are
     /// recorded only when <paramref name="keepSources"/> is set.</summary>
-    public static async Task<(string? Text, string? Problem, ScreenRest? Rest, List<MarkBlock>? Pictures)>
+    public static async Task<(string? Text, string? Problem, ScreenRest? RestOfWindow, List<MarkBlock>? Pictures)>
         ReadAsync(ScreenTarget target, Task<List<ScreenRect>> controls, Native.POINT pointer, bool keepSources = false)
     {
         if (ScreenOcr.Engine is null)

@@ -305,11 +305,11 @@ public static class FormulaHighlight
             }
 
             // Whitespace is skipped only from the second formula character on, so a match can
-            // never begin on a space; the returned end can therefore fall after trailing spacing
-            // inside the formula.
+            // never begin on a space; a skipped unit uses up no formula character.
             if (j > 0 && (IsSpace(s[i]) || IsInvisible(s[i])))
             {
                 i++;
+                j--;
                 continue;
             }
 

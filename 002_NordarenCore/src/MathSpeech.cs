@@ -1382,7 +1382,7 @@ public static class MathSpeech
                     // or "." and the scripted one starts with a digit, e.g. "1", "." and "5"
                     // before a power give the base "1.5".
                     if (prev.Length == 0 || (!IsDigit(prev[^1]) && prev[^1] != '.') ||
-                        digits.Length == 0 || !IsDigit(digits[0]))
+                        !IsDigit(Trimmed(Plain(b.Value)).FirstOrDefault()))
                     {
                         break;
                     }
