@@ -784,7 +784,7 @@ internal sealed class AppController : IDisposable
         FinishEntry();
         StopPreviewSample();
         // In a gated start the reading is prepared but held in _gatedStart until the hold is
-        // confirmed (GateOpen) or abandoned (GateClosed).
+        // confirmed (OpenGate) or abandoned (Stop).
         _gateOpen = !gated;
         _gatedStart = null;
         // The cancel happens only after BeginPreparing, so the session this press opened is closed

@@ -9,8 +9,8 @@ internal static partial class ChromiumMath
     internal sealed partial class Reader
     {
         /// <summary>
-        /// A formula read before, on this page or an earlier visit to it, found by its element's
-        /// runtime id as <see cref="Remember"/> keeps it.
+        /// A formula any reader has read before, found by its element's runtime id, the key
+        /// <see cref="Remember"/> keeps it under.
         /// </summary>
         private static Found? Known(IUIAutomationElement math)
         {

@@ -53,7 +53,7 @@ internal sealed class MarkOverlay : Window
         SourceInitialized += OnLoaded;
     }
 
-    private void OnLoaded(object sender, EventArgs e)
+    private void OnLoaded(object? sender, EventArgs e)
     {
         _hwnd = new WindowInteropHelper(this).Handle;
         // NOACTIVATE keeps focus in the text being read, TOOLWINDOW keeps the overlay off the

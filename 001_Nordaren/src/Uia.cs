@@ -210,8 +210,8 @@ internal static class Uia
     /// </summary>
     static string? ChatAt(IUIAutomation a, IUIAutomationElement under, tagPOINT at)
     {
-        // The pointer's item is the list item nearest the list; 8 steps reach the list from deep inside
-        // a message.
+        // The pointer's item is the list item nearest the list. At most 8 steps up, so a pointer in no
+        // list costs little.
         IUIAutomationElement? list = null, item = null, e = under;
         for (int up = 0; up < 8 && e is not null && list is null; up++)
         {
