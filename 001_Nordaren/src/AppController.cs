@@ -195,8 +195,10 @@ internal sealed class AppController : IDisposable
 
     public void Start()
     {
-        _hook.Start();
+        // Settings first, so a hook that fails to start still leaves the read shortcut registered,
+        // as the warning at start says.
         ApplySettings();
+        _hook.Start();
         ResetVolumeOnce();
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
         SystemEvents.SessionSwitch += OnSessionSwitch;
@@ -607,6 +609,7 @@ internal sealed class AppController : IDisposable
         if (chunks.Count == 0) { return; }
         var generation = Session.BeginPreparing(0);
         FinishEntry();
+        QueuePlaying = null;
         // A preview entry sets PreviewingVoice (an empty string means the default voice), so its
         // sentences are not charged to premium.
         PreviewingVoice = Settings.VoiceId ?? "";
@@ -782,6 +785,9 @@ internal sealed class AppController : IDisposable
         // session's setup overlap instead of running one after the other.
         var generation = Session.BeginPreparing(sinceKey);
         FinishEntry();
+        // A queued item this press cuts off stays unheard, and the queue doesn't move on when this
+        // reading finishes.
+        QueuePlaying = null;
         StopPreviewSample();
         // In a gated start the reading is prepared but held in _gatedStart until the hold is
         // confirmed (OpenGate) or abandoned (Stop).
@@ -881,8 +887,9 @@ internal sealed class AppController : IDisposable
                 }
                 break;
         }
-        // words are marked over a picture only when its text is what's read
-        var picture = Settings.LightUpWords && spoken is not null
+        // words are marked over a picture only when its text is what's read: a picture of the
+        // pointer's text doesn't go with a highlight read instead (a Docs one seen only by UIA)
+        var picture = Settings.LightUpWords && spoken is not null && (found.PointerText is null || spoken == found.PointerText)
             && found.Picture is { Blocks.Count: > 0 } shown ? shown : null;
         // where words can be marked is settled before the first slice is cut: on text they mark the line, over a picture the frame
         var markSource = picture is not null ? MarkSource.FromPicture(picture.Blocks)
@@ -990,6 +997,7 @@ internal sealed class AppController : IDisposable
     {
         var generation = Session.BeginPreparing(0);
         FinishEntry();
+        QueuePlaying = null;
         PreviewingVoice = voiceId ?? "";
         _gateOpen = true;
         var friendly = WindowsVoices.Find(voiceId)?.DisplayName.Replace("Microsoft ", "").Split(" - ")[0];
@@ -1114,8 +1122,7 @@ internal sealed class AppController : IDisposable
         if (License.BuyUrl(baseUrl) is { } tagged) { Net.OpenInBrowser(tagged); return; }
         // buying before the free minutes began starts them first, so the buy link names the fresh seat.
         // If that can't be had, the plain link opens and the hours code comes by email.
-        if (!License.CanStartTrial) { return; }
-        await StartTrialAsync();
+        if (License.CanStartTrial) { await StartTrialAsync(); }
         if (License.BuyUrl(baseUrl) is { } named) { Net.OpenInBrowser(named); return; }
         License.BuyNote = "After you pay, your hours code arrives by email. Paste it in Settings › Subscription.";
         Changed?.Invoke();

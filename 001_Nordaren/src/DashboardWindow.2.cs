@@ -179,7 +179,7 @@ public partial class DashboardWindow
         _app.Queue.Changed += queue.Ask;
         // The bar is drawn in pixels, so it has to follow the width of the track, not the moments it redraws.
         ProgressTrack.SizeChanged += (_, _) => RefreshCard();
-        Closed += (_, _) => { all.Stop(); home.Stop(); queue.Stop(); };
+        Closed += (_, _) => { all.Stop(); home.Stop(); queue.Stop(); _app.Session.Progressed -= RefreshCard; };
         SourceInitialized += (_, _) => RoundCorners();
         StateChanged += (_, _) => FitMaximized();
         // Bringing the window to the front tells the app you came back.

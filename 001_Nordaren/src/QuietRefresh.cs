@@ -57,7 +57,8 @@ internal sealed class QuietRefresh
     /// <summary>The window has closed, so a repaint waiting on the timer is not wanted any more.</summary>
     public void Stop()
     {
-        // _owed stays set, so later Ask calls are ignored after this.
+        // Left owed, so later Ask calls are ignored after this.
+        _owed = true;
         _later.Stop();
     }
 }

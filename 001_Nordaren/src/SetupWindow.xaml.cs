@@ -44,5 +44,5 @@ public partial class SetupWindow : Window
 
     void TryIt_Click(object sender, RoutedEventArgs e) => _app.Say(TryLine.Text);
 
-    void Done_Click(object sender, RoutedEventArgs e) => Close();
+    void Done_Click(object sender, RoutedEventArgs e) { _app.Usage.Step(Core.UsagePolicy.SetupDone); Close(); }
 }

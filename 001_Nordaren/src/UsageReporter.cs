@@ -58,9 +58,9 @@ internal sealed class UsageReporter
     public void Reading(string? appId, bool selection, double seconds, int words, int sentences, string voice)
     {
         if (!_settings.ShareUsageStats) return;
-        var (steps, firstDay) = UsagePolicy.ReadingSteps(_saved.FirstReadingDay, _now());
-        // The first day changes only with the first-reading step, whose save keeps it too.
-        _saved.FirstReadingDay = firstDay;
+        var (steps, firstDay) = UsagePolicy.ReadingSteps(_settings.FirstReadingDay, _now());
+        // The first day is kept in the settings, and changes only with the first-reading step.
+        if (firstDay != _settings.FirstReadingDay) { _settings.FirstReadingDay = firstDay; _settings.Save(); }
         foreach (var step in steps) Step(step);
     }
 
@@ -107,6 +107,5 @@ internal sealed class UsageReporter
     {
         public List<UsageStep> Pending { get; set; } = [];
         public List<string> Reached { get; set; } = [];
-        public string? FirstReadingDay { get; set; }
     }
 }
