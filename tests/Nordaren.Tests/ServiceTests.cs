@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Microsoft.AspNetCore.Builder;
 using Nordaren.Core;
 using Nordaren.Stubs;
 
@@ -8,27 +7,8 @@ namespace Nordaren.Tests;
 
 // Feedback, reviews, shared fixes, listening and premium speech, sent by the app's own code to the
 // service stand-in on 127.0.0.1.
-public class ServiceTests : IAsyncLifetime
+public class ServiceTests : ServiceStandIn
 {
-    WebApplication _service = null!;
-    readonly string _folder = Directory.CreateTempSubdirectory("nordaren-service-").FullName;
-    readonly (string Folder, string Service) _before = (AppSettings.Folder, Net.Service);
-
-    public Task InitializeAsync()
-    {
-        AppSettings.Folder = _folder;
-        _service = NordarenService.Start("http://127.0.0.1:0");
-        Net.Service = _service.Urls.First();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _service.StopAsync();
-        await _service.DisposeAsync();
-        (AppSettings.Folder, Net.Service) = _before;
-        Directory.Delete(_folder, true);
-    }
 
     // ReportBody and ReviewBody read DashboardWindow.Version, and a WPF window can't be loaded here, so
     // these are the bodies they write: every key of a report with a note, and of a review.
