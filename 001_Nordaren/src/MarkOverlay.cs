@@ -48,12 +48,13 @@ internal sealed class MarkOverlay : Window
         _word = new Path { Fill = new SolidColorBrush(Color.FromArgb(0x66, 242, 107, 91)) };
         _canvas = new Canvas { Children = { _sentence, _word } };
         Content = _canvas;
-        // The handle comes inside the first Show, before the window appears: its styles are set
-        // and ShowMarks can place it right away.
+        // The handle is made now rather than at the first Show: the first sentence starts listening
+        // for the wheel before any marks are drawn, and Listen needs the handle.
         SourceInitialized += OnLoaded;
+        new WindowInteropHelper(this).EnsureHandle();
     }
 
-    private void OnLoaded(object? sender, EventArgs e)
+    private void OnLoaded(object sender, EventArgs e)
     {
         _hwnd = new WindowInteropHelper(this).Handle;
         // NOACTIVATE keeps focus in the text being read, TOOLWINDOW keeps the overlay off the

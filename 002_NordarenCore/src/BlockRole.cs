@@ -7,5 +7,4 @@ public enum BlockRole
 {
     Paragraph,
     Heading,
-    Other,
 }

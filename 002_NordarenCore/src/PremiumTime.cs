@@ -12,7 +12,7 @@ public static class PremiumTimeRule
     /// and fewer than 300 bought characters remain.
     /// </summary>
     public static bool UsedUp(int used, int limit, int bought, bool noIncluded = false)
-        => (noIncluded || (limit > 0 && limit - used < 300))      // close to the limit, or none included
+        => (noIncluded || (limit > 0 && !(used + 300 < limit)))      // close to the limit, or none included
            && bought < 300;
 }
 

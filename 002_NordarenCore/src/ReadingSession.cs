@@ -22,5 +22,5 @@ public sealed class ReadingException : Exception
     /// </summary>
     public ReadingProblem Problem { get; }
 
-    public ReadingException(ReadingProblem problem, string? message = null) : base(message) => Problem = problem;
+    public ReadingException(ReadingProblem problem) => Problem = problem;
 }

@@ -21,7 +21,7 @@ public static partial class SpeechCleanup
     [GeneratedRegex(@"[-‐‒–—―_=*~#]{3,}")]
     private static partial Regex Rules();
 
-    [GeneratedRegex(@"\[\d+(?:\s*[,–-]\s*\d+)*\]")]
+    [GeneratedRegex(@"\[\d+(?: *[,–-] *\d+)*\]")]
     private static partial Regex ReferenceMarker();
 
     [GeneratedRegex(@" {2,}")]

@@ -33,7 +33,7 @@ public static class VisualSelection
     }
 
     /// <summary>Whether a part read again can stand for its first reading: about as long (within
-    /// half the length and one, so 2 to 5 letters for 4) and at least half the shorter's letters shared.</summary>
+    /// half the length and one, so 1 to 7 letters for 4) and at least half the shorter's letters shared.</summary>
     public static bool Plausible(string reread, string first)
     {
         var letters = first.ToLowerInvariant().ToList();

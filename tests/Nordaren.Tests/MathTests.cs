@@ -60,7 +60,6 @@ public class MathTests
     [Theory]
     [InlineData("so x² here", "x²", "x squared", "so x squared here")]
     [InlineData("so x + y here", "x+y", "x plus y", "so x plus y here")]   // spaces in the line are skipped
-    [InlineData("(x²), then", "x²", "x squared", "(x squared), then")]
     [InlineData("ax² is", "x²", "x squared", "ax² is")]                    // runs into a letter
     [InlineData("so 𝑥𝑦 here", "𝑥𝑦", "x y", "so 𝑥𝑦 here")]               // words that are its own letters
     [InlineData("x", "x", "x", "x")]

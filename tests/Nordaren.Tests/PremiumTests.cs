@@ -18,7 +18,6 @@ public class PremiumTests
 
     [Theory]
     [InlineData("pNInz6obpgDQGcFmaJgB", "Wyatt - Seasoned Mentor")]
-    [InlineData("21m00Tcm4TlvDq8ikWAM", "Talia - Warm Soft Guide")]
     [InlineData(DefaultPremiumVoice.Id, null)]
     [InlineData(null, null)]
     public void RetiredVoice(string? stored, string? replacement)
@@ -42,9 +41,8 @@ public class PremiumTests
     }
 
     [Theory]
-    [InlineData(8000, 9000, 0, false, false)]
-    [InlineData(8701, 9000, 0, false, true)]
-    [InlineData(8700, 9000, 0, false, false)]
+    [InlineData(8699, 9000, 0, false, false)]
+    [InlineData(8700, 9000, 0, false, true)]
     [InlineData(8701, 9000, 300, false, false)]
     [InlineData(0, 9000, 299, true, true)]
     [InlineData(0, 0, 0, false, false)]

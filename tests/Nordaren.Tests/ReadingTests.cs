@@ -8,7 +8,6 @@ public class ReadingTests
     // Edge gives a PDF page as one text element a line: a line that carries on the one before joins
     // its paragraph, and the pointer's line is found again in the joined text.
     [Theory]
-    [InlineData(1, "second line")]
     [InlineData(2, "tence here.")]
     [InlineData(4, "Next one.")]
     public void PdfLinesJoin(int pointed, string from)

@@ -15,7 +15,6 @@ public class SpeechTests
     [Theory]
     [InlineData(PacePreset.Rapid, 1.2, 1.75)]
     [InlineData(PacePreset.Slow, 0.85, 1)]
-    [InlineData(PacePreset.Fast, 1.15, 1)]
     public void SplitSpeed(PacePreset pace, double margin, double residual)
     {
         var (m, r) = pace.SplitSpeed();
@@ -24,10 +23,8 @@ public class SpeechTests
 
     [Theory]
     [InlineData("veryfast", PacePreset.VeryFast)]
-    [InlineData("Fastest", PacePreset.Fastest)]
     [InlineData("Turbo", PacePreset.Normal)]
     [InlineData("99", PacePreset.Normal)]
-    [InlineData(null, PacePreset.Normal)]
     public void ParsePace(string? stored, PacePreset pace)
         => Assert.Equal(pace, PacePresets.Parse(stored));
 

@@ -9,10 +9,10 @@ namespace Nordaren.Tests;
 public class SpokenFormTests
 {
     [Fact]
-    public void ChunksLoseReferenceMarkersWithoutSplittingTheSentence()
+    public void ChunksLoseReferenceMarkersBeforeSentencesAreCut()
     {
         var chunks = TextSegmenter.Chunks("Einstein[1]'s theory ends.[2][3] Next one.");
-        Assert.Equal("Einstein's theory ends. Next one.", string.Join(" ", chunks.Select(c => c.Text)));
+        Assert.Equal(["Einstein's theory ends.", "Next one."], chunks.Select(c => c.Text));
     }
 
     [Theory]
@@ -30,7 +30,7 @@ public class SpokenFormTests
     [InlineData("It fell to −3 today", "It fell to negative 3 today")]
     [InlineData("Add 3/4 cup and ½ spoon", "Add 3 quarters cup and 1 half spoon")]
     [InlineData("Area is 5 m²", "Area is 5 m squared")]
-    [InlineData("Due 1/2/2024 at 10", "Due 1/2/2024 at 10")]
+    [InlineData("Due 1/2/2024, open 24/7", "Due 1/2/2024, open 24/7")]
     public void SpokenFormSaysNumberForms(string text, string spoken)
         => Assert.Equal(spoken, TextSegmenter.SpeechNormalized(text));
 

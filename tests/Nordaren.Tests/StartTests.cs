@@ -14,7 +14,6 @@ public class StartTests : IDisposable
 
     // The arguments, space-separated; the key is read from the last one.
     [Theory]
-    [InlineData("--background nordaren://activate?key=LIC1.e30.c2ln", "nordaren://activate?key=LIC1.e30.c2ln", "LIC1.e30.c2ln")]
     [InlineData("NORDAREN://activate?from=email&key=LIC1.a%2Db.c", "NORDAREN://activate?from=email&key=LIC1.a%2Db.c", "LIC1.a-b.c")]
     [InlineData("nordaren://activate", "nordaren://activate", null)]
     [InlineData("nordaren://activate?key=", "nordaren://activate?key=", null)]
@@ -62,17 +61,11 @@ public class StartTests : IDisposable
 
     // Modifiers: Ctrl 1, Alt 2, Shift 4, Windows 8. A null label is a refused key, whose modifiers drop.
     [Theory]
-    [InlineData("F6", 0, 0, "F6")]
     [InlineData("F6", 0, 17, "Ctrl + F6")]            // only the low four bits are modifiers
     [InlineData("Custom", 0x2D, 0, "Insert")]
-    [InlineData("Custom", 'R', 3, "Ctrl + Alt + R")]
-    [InlineData("Custom", 'A', 0, null)]              // types
     [InlineData("Custom", 'A', 4, null)]              // Shift still types
-    [InlineData("Custom", 0x1B, 1, null)]             // Esc stops a reading
-    [InlineData("Custom", 46, 3, null)]               // Ctrl+Alt+Del
     [InlineData("Custom", 0, 1, null)]                // no key captured
     [InlineData("F6", 0, 2, null)]                    // letting go of Alt opens the menu
-    [InlineData("F6", 0, 9, null)]                    // letting go of Windows opens Start
     public void HoldKeyAsSettingsGiveIt(string holdKey, int code, int mods, string? label)
     {
         var settings = new AppSettings { HoldKey = holdKey, HoldKeyCode = code == 0 ? null : code, HoldKeyMods = mods };

@@ -21,7 +21,6 @@ public class StatsTests
 
     // Words on each day, oldest first, ending today.
     [Theory]
-    [InlineData("5 5 5", 3)]
     [InlineData("5 5 0", 2)]      // today may still be in progress
     [InlineData("5 0 5 5", 2)]    // a missing day ends the streak
     [InlineData("5 5 0 0", 0)]

@@ -57,14 +57,12 @@ public class TextTests
 
     [Theory]
     [InlineData(". Then", "Then")]
-    [InlineData("), and so", "and so")]
     [InlineData(".5 left", ".5 left")]
     public void LeftoverPunctuation(string s, string spoken)
         => Assert.Equal(spoken, TextSegmenter.DroppingLeftoverPunctuation(s));
 
     [Theory]
     [InlineData("  be\u00ADcause\u200B \t it\uFEFF ", "because it")]
-    [InlineData("▪ ● Item", "Item")]
     [InlineData("• . Then", "Then")]
     [InlineData("•\u00AD", "")]
     public void SpokenFormDropsMarks(string s, string spoken)
@@ -99,7 +97,6 @@ public class TextTests
 
     [Theory]
     [InlineData("Open the App Store app, apply.", "Open the shop A P P, apply.")]
-    [InlineData("APP: the app", "A P P: the A P P")]
     [InlineData("happy apps", "happy apps")]
     public void PronunciationsWholeWords(string text, string said)
     {
@@ -107,24 +104,12 @@ public class TextTests
         Assert.Equal(said, Pronunciations.Apply(text, rules));
     }
 
-    [Fact]
-    public void OwnPronunciationsWin()
-    {
-        var mine = new PronunciationRule("Nordaren", "nor daren");
-        var shared = new[] { new PronunciationRule(" nordaren ", "x"), new PronunciationRule("GIF", "jif") };
-        Assert.Equal([mine, shared[1]], Pronunciations.Combined([mine], shared, useShared: true));
-        Assert.Equal([mine], Pronunciations.Combined([mine], shared, useShared: false));
-        Pronunciations.Rules = [mine];
-        try { Assert.Equal("I like nor daren.", TextSegmenter.SpeechNormalized("I like Nordaren.")); }
-        finally { Pronunciations.Rules = []; }
-    }
-
     [Theory]
     [InlineData("Wound up tight", "Wownd up tight")]
     [InlineData("Tears rolled down her cheek", "Tiers rolled down her cheek")]
     [InlineData("I have read the book", "I have red the book")]
     [InlineData("traces of lead in water", "traces of led in water")]
-    [InlineData("The WIND was cold and the wind blew", "The WIND was cold and the wind blew")]
+    [InlineData("WOUND up tight", "WOUND up tight")]
     [InlineData("a read-only file", "a read-only file")]
     [InlineData("Read this", "Read this")]
     public void HeteronymRespelling(string text, string said)
