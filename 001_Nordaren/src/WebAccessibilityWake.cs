@@ -24,7 +24,7 @@ internal sealed class WebAccessibilityWake : IDisposable
     public void Start()
     {
         _hook = SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, 0, _onForeground, 0, 0, WINEVENT_OUTOFCONTEXT);
-        Wake(GetForegroundWindow());
+        Wake(Native.GetForegroundWindow());
     }
 
     static void Wake(nint window)
@@ -56,9 +56,6 @@ internal sealed class WebAccessibilityWake : IDisposable
 
     [DllImport("user32.dll")]
     static extern bool UnhookWinEvent(nint hook);
-
-    [DllImport("user32.dll")]
-    static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern int GetClassName(nint window, StringBuilder name, int size);
