@@ -10,8 +10,8 @@ namespace Nordaren.Core;
 public static partial class NumberSpeech
 {
     // A minus sign before a number, a small fraction such as 3/4 or ½, or a number or letter with a
-    // superscript power. Fractions within dates such as 1/2/2024 are not touched.
-    [GeneratedRegex(@"(?<![\p{L}\p{N}])(?:(?<neg>[−-]\d+(?:\.\d+)?)|(?<num>[1-9])/(?<den>[2-9]|10)(?![/\d])|(?<vulgar>[¼½¾⅐-⅞])|(?<base>\d+|\p{L})(?<exp>[⁰¹²³⁴-⁹]+))(?![\p{L}\p{N}/])")]
+    // superscript power. Fractions within dates such as 1/2/2024 or 2026/5/6 are not touched.
+    [GeneratedRegex(@"(?<![\p{L}\p{N}])(?:(?<neg>[−-]\d+(?:\.\d+)?)|(?<!/)(?<num>[1-9])/(?<den>[2-9]|10)(?![/\d])|(?<vulgar>[¼½¾⅐-⅞])|(?<base>\d+|\p{L})(?<exp>[⁰¹²³⁴-⁹]+))(?![\p{L}\p{N}/])")]
     private static partial Regex Forms();
 
     /// <summary>

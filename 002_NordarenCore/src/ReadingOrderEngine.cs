@@ -65,14 +65,16 @@ public static class ReadingOrderEngine
     public static List<OcrLine> MergedLines(IReadOnlyList<OcrLine> lines, double? widestGap)
     {
         var merged = new List<OcrLine>();
-        foreach (var line in lines)
+        // Left to right, so a piece always joins the one before it in its row, whatever order the
+        // recognizer gave them in.
+        foreach (var line in lines.OrderBy(l => l.Rect.MinX))
         {
             // One row: the two share at least half the smaller one's height.
             var i = merged.FindIndex(m => m.Rect.VerticalOverlap(line.Rect) * 2 >= Math.Min(m.Rect.Height, line.Rect.Height)
                 && Math.Max(line.Rect.MinX - m.Rect.MaxX, m.Rect.MinX - line.Rect.MaxX)
                     <= (widestGap ?? Math.Min(m.Rect.Height, line.Rect.Height)));
             if (i < 0) merged.Add(line);
-            else merged[i] = merged[i].Rect.MinX <= line.Rect.MinX ? Joined(merged[i], line) : Joined(line, merged[i]);
+            else merged[i] = Joined(merged[i], line);
         }
         return merged;
     }

@@ -12,9 +12,10 @@ public static partial class SpeechCleanup
     /// <summary>Whether <see cref="Clean"/> drops symbols; the "clean up symbols" setting.</summary>
     public static bool Enabled { get; set; } = true;
 
-    // Emoji and pictographs with their joiners and variation selectors, and box drawing and block
-    // elements. Signs that words stand for, such as ° or ©, are not among them.
-    [GeneratedRegex(@"(?:[\u2500-\u259F\u2600-\u27BF\u2B00-\u2BFF\u200D\uFE0F\u20E3]|\uD83C[\uDC00-\uDFFF]|\uD83D[\uDC00-\uDFFF]|\uD83E[\uDC00-\uDFFF]|\uDB40[\uDC20-\uDC7F])+")]
+    // Emoji and pictographs with their joiners and variation selectors, such as ℹ️, and box drawing
+    // and block elements. Signs that words stand for, such as ° or ©, are not among them. A dropped
+    // run stands where a space would, so "done✅next" becomes "done next".
+    [GeneratedRegex(@"(?:[\u2139\u2500-\u259F\u2600-\u27BF\u2B00-\u2BFF\u200D\uFE0F\u20E3]|\uD83C[\uDC00-\uDFFF]|\uD83D[\uDC00-\uDFFF]|\uD83E[\uDC00-\uDFFF]|\uDB40[\uDC20-\uDC7F])+")]
     private static partial Regex Pictographs();
 
     // A decorative rule: three or more dashes, stars, equals signs, underscores, tildes or hashes.
@@ -36,7 +37,7 @@ public static partial class SpeechCleanup
     {
         if (!Enabled) return s;
         var plain = PlainMathLetters(s);
-        var cleaned = Rules().Replace(Pictographs().Replace(plain, ""), " ");
+        var cleaned = Rules().Replace(Pictographs().Replace(plain, " "), " ");
         // Words without symbols are left as they were, so spoken words still match shown ones.
         return ReferenceEquals(cleaned, plain) ? plain : Spaces().Replace(cleaned, " ").Trim();
     }
@@ -52,7 +53,8 @@ public static partial class SpeechCleanup
         {
             int u = Scalar(s, i, out int width);
             // Maths letters, and the letterlike ones that fill the gaps in their block, such as ℎ.
-            var plain = u is >= 0x2100 and <= 0x214F or >= 0x1D400 and <= 0x1D7FF
+            // ℹ is an emoji, not a letter.
+            var plain = u is >= 0x2100 and <= 0x214F and not 0x2139 or >= 0x1D400 and <= 0x1D7FF
                 ? s.Substring(i, width).Normalize(NormalizationForm.FormKC) : null;
             // A plain form that runs to more than one scalar, such as ™ as "TM", keeps the sign.
             if (plain != null && Scalar(plain, 0, out int w) != u && w == plain.Length)

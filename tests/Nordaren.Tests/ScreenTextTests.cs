@@ -53,11 +53,14 @@ public class ScreenTextTests
             Texts(ReadingOrderEngine.ContinuationBlocks(Columns, 50, column, new ReadingOrderEngine.Config())));
     }
 
-    [Fact]
-    public void ARowSplitByTheRecognizerIsOneLineWithItsWordsKept()
+    // The pieces in the order the recognizer gives them.
+    [Theory]
+    [InlineData("Hello|world again")]
+    [InlineData("Hello|again|world")]
+    public void ARowSplitByTheRecognizerIsOneLineWithItsWordsKept(string pieces)
     {
-        var result = ReadingOrderEngine.Read([Line("Hello", 0, 0), Line("world again", 48, 0)], new ScreenPoint(10, 5),
-            new ReadingOrderEngine.Config { KeepSources = true });
+        var lines = pieces.Split('|').Select(p => Line(p, 8 * "Hello world again".IndexOf(p), 0)).ToList();
+        var result = ReadingOrderEngine.Read(lines, new ScreenPoint(10, 5), new ReadingOrderEngine.Config { KeepSources = true });
         var run = Assert.Single(Assert.Single(result.Blocks).Runs!);
         Assert.Equal("Hello world again", run.Text);
         Assert.Equal(3, ((PictureLine)run.Handle.Value!).Words.Count);

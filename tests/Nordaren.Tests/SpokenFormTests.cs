@@ -18,6 +18,7 @@ public class SpokenFormTests
     [Theory]
     [InlineData(true, "Great 👍 news ----- today ★", "Great news today")]
     [InlineData(true, "so 𝑠𝑖𝑛 of 𝛼", "so sin of α")]
+    [InlineData(true, "done✅next ℹ️ love❤️you", "done next love you")]
     [InlineData(false, "Great 👍 news", "Great 👍 news")]
     public void SpokenFormCleansSymbolsOnlyWhileEnabled(bool enabled, string text, string spoken)
     {
@@ -31,6 +32,7 @@ public class SpokenFormTests
     [InlineData("Add 3/4 cup and ½ spoon", "Add 3 quarters cup and 1 half spoon")]
     [InlineData("Area is 5 m²", "Area is 5 m squared")]
     [InlineData("Due 1/2/2024, open 24/7", "Due 1/2/2024, open 24/7")]
+    [InlineData("Since 2026/5/6, steps 1/2/3", "Since 2026/5/6, steps 1/2/3")]
     public void SpokenFormSaysNumberForms(string text, string spoken)
         => Assert.Equal(spoken, TextSegmenter.SpeechNormalized(text));
 
