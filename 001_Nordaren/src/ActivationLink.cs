@@ -72,11 +72,19 @@ static class ActivationLink
                     {
                         using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1,
                             PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
-                        pipe.WaitForConnection();
-                        var link = new StreamReader(pipe).ReadToEnd();
-                        if (link.Length > 0)
+                        try
                         {
-                            onLink(link);
+                            pipe.WaitForConnection();
+                            var link = new StreamReader(pipe).ReadToEnd();
+                            if (link.Length > 0)
+                            {
+                                onLink(link);
+                            }
+                        }
+                        catch (IOException ex)
+                        {
+                            // A copy that closed the pipe early loses only its own link; the next pipe still listens.
+                            Log.Error("activation link", ex);
                         }
                     }
                 }

@@ -37,7 +37,7 @@ public partial class DashboardWindow : Window
         {
             FirstHint.Inlines.Clear();
             FirstHint.Inlines.Add(new Run("Hold"));
-            FirstHint.Inlines.Add(Keycap(ReadingKey));
+            FirstHint.Inlines.Add(Keycap(ReadingKey, large: true));
             FirstHint.Inlines.Add(new Run("to listen, let go to stop. Tap it twice to keep reading."));
         }
         else

@@ -179,6 +179,8 @@ public partial class DashboardWindow
         _app.Queue.Changed += queue.Ask;
         // The bar is drawn in pixels, so it has to follow the width of the track, not the moments it redraws.
         ProgressTrack.SizeChanged += (_, _) => RefreshCard();
+        // What was typed into the exclusions box and not yet applied is applied as the window closes.
+        Closing += (_, _) => Exclusions_LostFocus(this, new RoutedEventArgs());
         Closed += (_, _) => { all.Stop(); home.Stop(); queue.Stop(); _app.Session.Progressed -= RefreshCard; };
         SourceInitialized += (_, _) => RoundCorners();
         StateChanged += (_, _) => FitMaximized();

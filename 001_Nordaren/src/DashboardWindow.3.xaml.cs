@@ -173,13 +173,14 @@ public partial class DashboardWindow : Window
         _app.ApplySettings();
     }
 
-    /// A key as it reads on a keyboard, for putting inside a sentence without it shouting.
-    InlineUIContainer Keycap(string key, bool onInk = false)
+    /// A key as it reads on a keyboard, for putting inside a sentence without it shouting; the large
+    /// form is for a hint that is mostly the key itself.
+    InlineUIContainer Keycap(string key, bool onInk = false, bool large = false)
     {
         var word = new Border
         {
-            Style = (Style)FindResource("KeycapSmall"),
-            Child = new TextBlock { Text = key, Style = (Style)FindResource("KeycapText") }
+            Style = (Style)FindResource(large ? "KeycapLarge" : "KeycapSmall"),
+            Child = new TextBlock { Text = key, Style = (Style)FindResource(large ? "KeycapTextLarge" : "KeycapText") }
         };
         if (onInk)
         {

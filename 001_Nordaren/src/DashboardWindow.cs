@@ -248,7 +248,7 @@ public partial class DashboardWindow : Window
             links.Children.Add(toggle);
             toggle.Margin = new Thickness(16, 0, 0, 0);
         }
-        var compare = LinkText("Compare plans", () => Open("https://voicereader.example/#pricing"), 13.5);
+        var compare = LinkText("Compare plans", () => Open(Plans.ComparePlansUrl), 13.5);
         compare.Margin = new Thickness(16, 0, 0, 0);
         links.Children.Add(compare);
         links.Margin = new Thickness(0, 14, 0, 0);
@@ -320,7 +320,7 @@ public partial class DashboardWindow : Window
             : Prominent(lapsed ? "Renew Plus · $9.99 a month" : "Get Plus · $9.99 a month",
                 () => Open("https://buy.stripe.com/PLUS_MONTHLY_LINK_ID"), false);
         var links = Row(monthly, Bordered("$79 a year, 4 months free",
-            () => Open("https://buy.stripe.com/PLUS_YEARLY_LINK_ID")), LinkText("Compare plans", () => Open("https://voicereader.example/#pricing"), 13.5));
+            () => Open("https://buy.stripe.com/PLUS_YEARLY_LINK_ID")), LinkText("Compare plans", () => Open(Plans.ComparePlansUrl), 13.5));
         links.Margin = new Thickness(0, 12, 0, 0);
         text.Children.Add(links);
 
@@ -369,7 +369,7 @@ public partial class DashboardWindow : Window
             }
             else
             {
-                _app.PreviewSample("https://voicereader.example/media/voice-wyatt.mp3", "home-sample");
+                _app.PreviewSample(Plans.VoiceSampleUrl, "home-sample");
             }
         };
         AutomationProperties.SetName(play, playing

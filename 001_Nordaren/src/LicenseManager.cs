@@ -209,7 +209,7 @@ internal sealed class LicenseManager
         var (status, body) = await AskAsync(Net.Request(HttpMethod.Get, "/api/voices", Route));
         return Parsed(status, body)?["voices"] is JsonArray voices
             ? voices.OfType<JsonObject>().Select(v => new PremiumVoice(Field<string>(v, "id") ?? "",
-                Field<string>(v, "name") ?? "", Field<string>(v, "detail") ?? "", Field<string>(v, "previewUrl"))).ToList()
+                Field<string>(v, "name") ?? "", Field<string>(v, "detail") ?? "", Field<string>(v, "previewUrl") is { Length: > 0 } url ? url : null)).ToList()
             : [];
     }
 

@@ -8,7 +8,7 @@ namespace Nordaren.Stubs;
 public static partial class NordarenService
 {
     /// <summary>A premium voice as the voice list gives it.</summary>
-    public sealed record Voice(string Id, string Name, string Detail = "", string PreviewUrl = "");
+    public sealed record Voice(string Id, string Name, string Detail = "", string? PreviewUrl = null);
 
     // What a test granted a token: a plan's name, premium characters and the voices it may use.
     sealed record Entitlement(string? Plan, int Limit, int Used, Voice[] Voices);
