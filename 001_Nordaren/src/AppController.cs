@@ -974,7 +974,7 @@ internal sealed class AppController : IDisposable
         // The new blocks are appended to the marker's own block list only when this is still the
         // current reading. Chunks are numbered from all.Count, so their indexes continue after the
         // blocks already being marked.
-        if (below.blocks is { Count: > 0 } blocks && marks?.Blocks is { } all && generation == Session.Generation)
+        if (below.blocks is { Count: > 0 } blocks && marks?.Blocks is { } all && generation == Session.Reading)
         {
             more = MarkSource.Chunks(blocks, all.Count);
             all.AddRange(blocks);
@@ -1013,6 +1013,7 @@ internal sealed class AppController : IDisposable
         // this controller alive and keep calling into it.
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
         SystemEvents.SessionSwitch -= OnSessionSwitch;
+        _licenseTimer.Stop();
         Session.Cancel();
         _hook.Dispose();
         _hotKey.Dispose();

@@ -125,10 +125,11 @@ sealed class AppSettings {
 				return loaded;
 			}
 		} catch (Exception e) { Log.Error("settings load", e); }
-		// Reached when the file is missing or failed to load. A file that failed to load is
-		// overwritten with defaults here, and IsNewInstall stays false for it.
+		// Reached when the file is missing or failed to load. Only a missing file is written with
+		// the defaults; one that failed to load is kept for the next start, and IsNewInstall stays
+		// false for it.
 		var fresh = new AppSettings { IsNewInstall = !File.Exists(FilePath) };
-		fresh.Save();
+		if (fresh.IsNewInstall) fresh.Save();
 		return fresh;
 	}
 

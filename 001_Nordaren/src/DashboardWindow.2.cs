@@ -166,12 +166,12 @@ public partial class DashboardWindow
         Refresh();
 
         // Each source of change refreshes only what it touches: queue changes redraw the queue,
-        // stats the home page, and app-wide changes everything. All three stop when the window
-        // closes, so nothing redraws a closed window.
+        // stats the home page, and app-wide changes everything. All three stop, and every handler
+        // on the app is removed, when the window closes, so nothing redraws or keeps a closed window.
         QuietRefresh all = new QuietRefresh(Dispatcher, _app.Session, Refresh);
         QuietRefresh home = new QuietRefresh(Dispatcher, _app.Session, RefreshHome);
         QuietRefresh queue = new QuietRefresh(Dispatcher, _app.Session, RefreshQueue);
-        _app.Changed += () => all.Ask();
+        _app.Changed += all.Ask;
         // Progress redraws the card directly, since it changes with every chunk and the card is
         // cheap to redraw.
         _app.Session.Progressed += RefreshCard;
@@ -181,7 +181,11 @@ public partial class DashboardWindow
         ProgressTrack.SizeChanged += (_, _) => RefreshCard();
         // What was typed into the exclusions box and not yet applied is applied as the window closes.
         Closing += (_, _) => Exclusions_LostFocus(this, new RoutedEventArgs());
-        Closed += (_, _) => { all.Stop(); home.Stop(); queue.Stop(); _app.Session.Progressed -= RefreshCard; };
+        Closed += (_, _) =>
+        {
+            all.Stop(); home.Stop(); queue.Stop();
+            _app.Session.Progressed -= RefreshCard; _app.Changed -= all.Ask; _app.Stats.Changed -= home.Ask; _app.Queue.Changed -= queue.Ask;
+        };
         SourceInitialized += (_, _) => RoundCorners();
         StateChanged += (_, _) => FitMaximized();
         // Bringing the window to the front tells the app you came back.

@@ -23,6 +23,7 @@ internal sealed class QuietRefresh
     /// True while a repaint is asked for but not yet run; further asks are merged into it.
     /// </summary>
     bool _owed;
+    bool _stopped;   // the window has closed
 
     public QuietRefresh(Dispatcher ui, ReadingSession session, Action refresh)
     {
@@ -46,8 +47,9 @@ internal sealed class QuietRefresh
 
     void Run()
     {
-        // Guards against a queued call arriving after the timer already served the request.
-        if (!_owed) return;
+        // Guards against a queued call arriving after the timer already served the request, or
+        // after the window closed.
+        if (!_owed || _stopped) return;
         // Polls every 100 ms until the session stops starting; the request stays owed meanwhile.
         if (_session.Starting) { _later.Start(); return; }   // speech is on its way: repaint once it is under way
         _owed = false;
@@ -59,6 +61,7 @@ internal sealed class QuietRefresh
     {
         // Left owed, so later Ask calls are ignored after this.
         _owed = true;
+        _stopped = true;
         _later.Stop();
     }
 }

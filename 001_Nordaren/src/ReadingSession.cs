@@ -78,6 +78,10 @@ internal sealed class ReadingSession
     /// can't be undone by the first one's answer arriving late.
     public int Generation { get; private set; }
 
+    /// The generation BeginPreparing gave the reading. Skip counts a new generation for its loop,
+    /// but what is appended to the reading still carries this one.
+    public int Reading { get; private set; }
+
     public bool IsActive => State != ReadingState.Idle;
 
     public int CurrentChunk { get; private set; }
@@ -403,6 +407,7 @@ internal sealed class ReadingSession
         // Any reading still going is torn down before the new generation is counted.
         Halt();
         Generation++;
+        Reading = Generation;
         _sinceKey.Restart();
         _keyLate = keyLateMs;
         _firstSoundAt = -1;
@@ -427,7 +432,7 @@ internal sealed class ReadingSession
     public void Append(IReadOnlyList<SpeechChunk> more, int generation)
     {
         // Only a list Start copied can grow; a late append for an older reading is dropped.
-        if (generation != Generation || !IsActive || !_moreComing || _chunks is not List<SpeechChunk> chunks || more.Count == 0)
+        if (generation != Reading || !IsActive || !_moreComing || _chunks is not List<SpeechChunk> chunks || more.Count == 0)
         {
             return;
         }
@@ -446,7 +451,7 @@ internal sealed class ReadingSession
 
     public void FinishAppending(int generation)
     {
-        if (generation != Generation || !_moreComing)
+        if (generation != Reading || !_moreComing)
         {
             return;
         }
@@ -743,10 +748,13 @@ internal sealed class ReadingSession
                 }
 
                 // Nothing was ever played: no player will report the end, so
-                // the reading finishes here.
+                // the reading finishes here, unless a stop or a newer start ended this loop.
                 if (player is null)
                 {
-                    Finish(ReadingEnd.Finished);
+                    if (Generation == generation && !ct.IsCancellationRequested)
+                    {
+                        Finish(ReadingEnd.Finished);
+                    }
                 }
                 else
                 {

@@ -468,7 +468,7 @@ public static class Heteronyms
         {
             // After "to" the word is a verb, except "exposure to lead" and similar, where it is
             // the metal.
-            if (!Exposure.Contains(prev2)) return null;
+            return Exposure.Contains(prev2) ? "led" : null;
         }
         else if (PresentBefore.Contains(prev)) return null;
         // "take the lead", "hold a lead" are the guide sense.

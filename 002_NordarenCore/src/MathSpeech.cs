@@ -769,12 +769,11 @@ public static class MathSpeech
                     break;
 
                 case MathKind.Identifier:
-                    if (Chars(Trimmed(Plain(item.Value))).Count != 1)
+                    if (Chars(Trimmed(Plain(item.Value))).Count != 1 || ++simple > 1)
                     {
                         return false;
                     }
 
-                    simple++;
                     break;
 
                 default:

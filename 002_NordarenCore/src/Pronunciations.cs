@@ -29,9 +29,11 @@ public static class Pronunciations
     {
         // Nothing to do with no rules or empty text; the input is returned as is.
         if (list.Count == 0 || s.Length == 0) return s;
-        foreach (var (regex, sayAs) in list)
-            s = regex.Replace(s, _ => sayAs);
-        return s;
+        // One pass with the rules as alternatives, longest first, so what a rule put in is never
+        // rewritten by a shorter one; the pattern is cached between calls.
+        return System.Text.RegularExpressions.Regex.Replace(s, string.Join("|", list.Select(r => $"({r.Regex})")),
+            m => list[Enumerable.Range(0, list.Count).First(k => m.Groups[k + 1].Success)].SayAs,
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 
     /// <summary>The rules trimmed, without those whose word or replacement is empty, longest words first so "app store" is replaced before "app" could be replaced in the middle of it; each matches whole words only, ignoring case.</summary>

@@ -141,8 +141,13 @@ public sealed class TimeStretcher
         // Streaming hands out only up to the current frame start, since the next frame still
         // blends into what follows.
         var available = final ? Math.Min(need, _outPos + _overlap) : _outPos;
-        if (final && _prevEnd < 0) available = Math.Min(need, _overlap);      // less than one frame's worth:
-                                                                              // still all there is
+        if (final && _prevEnd < 0)
+        {
+            // Less than one frame's worth can't be stretched: it goes out as it came, since it is
+            // all there is.
+            _output = Array.ConvertAll(_input[.._inputLength], s => (float)s);
+            available = _inputLength;
+        }
         var count = Math.Max(0, available - _emitted);
         var result = new byte[count * 2];
         for (var i = 0; i < count; i++)
@@ -162,7 +167,7 @@ public static class TimeStretch
 {
     /// <summary>
     /// Speeds up 16-bit mono little-endian PCM by <paramref name="rate"/> without changing its pitch.
-    /// Rates close to 1 and inputs shorter than two samples come back as they are. Each frame starts
+    /// Rates close to 1 and inputs shorter than one frame come back as they are. Each frame starts
     /// where it best matches the tail of the one before and fades in over it
     /// (<see cref="TimeStretcher"/> does the same piece by piece).
     /// </summary>
@@ -212,6 +217,8 @@ public static class TimeStretch
             outPos += hop;
             inPos += hop * rate;
         }
+        // Less than one frame can't be stretched, so it comes back as it is.
+        if (prevEnd < 0) return pcm;
         // The last frame's overlap goes out too.
         var outLength = Math.Min(output.Length, outPos + overlap);
         var result = new byte[outLength * 2];

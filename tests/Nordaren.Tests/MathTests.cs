@@ -17,6 +17,7 @@ public class MathTests
     [InlineData("<msup><mi>f</mi><mrow><mo>(</mo><mi>n</mi><mo>)</mo></mrow></msup>", "f super n")]
     [InlineData("<mi>y</mi><mo>=</mo><mo>-</mo><mn>3</mn>", "y equals negative 3")]
     [InlineData("<mfrac><mn>3</mn><mn>4</mn></mfrac>", "3 quarters")]
+    [InlineData("<mfrac><mrow><mn>2</mn><mi>x</mi></mrow><mrow><mi>a</mi><mi>b</mi></mrow></mfrac>", "2 x, all over the quantity a b")]   // neither part is simple
     [InlineData("<mn>1</mn><mn>.</mn><msup><mn>5</mn><mn>2</mn></msup>", "1.5 squared")]   // split digits rejoin under a power
     [InlineData("<mfrac linethickness=\"0px\"><mi>n</mi><mi>k</mi></mfrac>", "n choose k")]
     [InlineData("<mroot><mi>x</mi><mn>112</mn></mroot>", "the 112th root of x")]

@@ -100,6 +100,17 @@ public class StartTests : IDisposable
         Assert.Equal(["notepad"], again.Exclusions);
     }
 
+    // A file that fails to load once, say for one malformed value, is kept for the next start.
+    [Fact]
+    public void UnreadableSettingsAreKept()
+    {
+        var path = Path.Combine(_folder, "settings.json");
+        const string saved = """{"ReadHotkey":5,"InstallId":"install-1"}""";
+        File.WriteAllText(path, saved);
+        Assert.False(AppSettings.Load().IsNewInstall);
+        Assert.Equal(saved, File.ReadAllText(path));
+    }
+
     [Fact]
     public void RetiredVoiceMovesOnLoad()
     {
