@@ -15,7 +15,7 @@ public static class Pronunciations
     public static IReadOnlyList<PronunciationRule> Rules
     {
         get => _rules;
-        // Compiled once when set, so Apply on each copy reuses the regexes.
+        // Compiled once when set, so Apply on each copy reuses the regex.
         set { _rules = value; _compiled = Compile(value); }
     }
 
@@ -25,27 +25,26 @@ public static class Pronunciations
     /// <summary>The text with the given rules applied.</summary>
     public static string Apply(string s, IEnumerable<PronunciationRule> rules) => Apply(s, Compile(rules));
 
-    private static string Apply(string s, List<(System.Text.RegularExpressions.Regex Regex, string SayAs)> list)
+    private static string Apply(string s, (System.Text.RegularExpressions.Regex? Regex, string[] SayAs) rules)
     {
         // Nothing to do with no rules or empty text; the input is returned as is.
-        if (list.Count == 0 || s.Length == 0) return s;
-        // One pass with the rules as alternatives, longest first, so what a rule put in is never
-        // rewritten by a shorter one; the pattern is cached between calls.
-        return System.Text.RegularExpressions.Regex.Replace(s, string.Join("|", list.Select(r => $"({r.Regex})")),
-            m => list[Enumerable.Range(0, list.Count).First(k => m.Groups[k + 1].Success)].SayAs,
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        if (rules.Regex is null || s.Length == 0) return s;
+        // One pass, each rule its own group, so what a rule put in is never rewritten by a shorter one.
+        return rules.Regex.Replace(s, m => rules.SayAs[Enumerable.Range(0, rules.SayAs.Length).First(k => m.Groups[k + 1].Success)]);
     }
 
-    /// <summary>The rules trimmed, without those whose word or replacement is empty, longest words first so "app store" is replaced before "app" could be replaced in the middle of it; each matches whole words only, ignoring case.</summary>
-    private static List<(System.Text.RegularExpressions.Regex, string SayAs)> Compile(IEnumerable<PronunciationRule> rules) =>
-        rules.Select(r => (Word: r.Word.Trim(), SayAs: r.SayAs.Trim()))
-             .Where(r => r.Word.Length > 0 && r.SayAs.Length > 0)
-             .OrderByDescending(r => r.Word.Length)
-             .Select(r => (new System.Text.RegularExpressions.Regex(
-                               @"(?<![\p{L}\p{N}])" + System.Text.RegularExpressions.Regex.Escape(r.Word) + @"(?![\p{L}\p{N}])",
-                               System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant),
-                           r.SayAs))
-             .ToList();
+    /// <summary>The rules trimmed, without those whose word or replacement is empty, as the alternatives of one pattern, longest words first so "app store" is replaced before "app" could be replaced in the middle of it; each matches whole words only, ignoring case.</summary>
+    private static (System.Text.RegularExpressions.Regex? Regex, string[] SayAs) Compile(IEnumerable<PronunciationRule> rules)
+    {
+        var kept = rules.Select(r => (Word: r.Word.Trim(), SayAs: r.SayAs.Trim()))
+                        .Where(r => r.Word.Length > 0 && r.SayAs.Length > 0)
+                        .OrderByDescending(r => r.Word.Length)
+                        .ToList();
+        return (kept.Count == 0 ? null : new System.Text.RegularExpressions.Regex(
+                    string.Join("|", kept.Select(r => @"((?<![\p{L}\p{N}])" + System.Text.RegularExpressions.Regex.Escape(r.Word) + @"(?![\p{L}\p{N}]))")),
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant),
+                kept.Select(r => r.SayAs).ToArray());
+    }
 
     /// <summary>Your own rules, followed, when shared ones are used, by the shared rules whose word you don't already have (trimmed, ignoring case) — so your version of a word always wins.</summary>
     public static List<PronunciationRule> Combined(IEnumerable<PronunciationRule> mine, IEnumerable<PronunciationRule> shared, bool useShared)
@@ -62,5 +61,5 @@ public static class Pronunciations
     }
 
     private static IReadOnlyList<PronunciationRule> _rules = Array.Empty<PronunciationRule>();
-    private static List<(System.Text.RegularExpressions.Regex, string SayAs)> _compiled = new();
+    private static (System.Text.RegularExpressions.Regex? Regex, string[] SayAs) _compiled = (null, []);
 }
