@@ -17,13 +17,13 @@ public static class ChatTranscript
         }
         else
         {
-            int bandwidthItem = -1;
+            int itemAtOrBelow = -1;
             for (int i = 0; i < n; i++)
-                if (frames[i] is ScreenRect f && f.MaxY >= pointer.Y) { bandwidthItem = i; break; }
-            if (bandwidthItem < 0 || frames[bandwidthItem] is not ScreenRect hitFrame ||
+                if (frames[i] is ScreenRect f && f.MaxY >= pointer.Y) { itemAtOrBelow = i; break; }
+            if (itemAtOrBelow < 0 || frames[itemAtOrBelow] is not ScreenRect hitFrame ||
                 hitFrame.MinY - pointer.Y > reach) return null;
-            if (isMessage[bandwidthItem]) return bandwidthItem;
-            hit = bandwidthItem;
+            if (isMessage[itemAtOrBelow]) return itemAtOrBelow;
+            hit = itemAtOrBelow;
         }
         for (int i = hit + 1; i < n; i++) if (isMessage[i]) return i;
         for (int i = hit - 1; i >= 0; i--)

@@ -325,21 +325,21 @@ public static class FormulaHighlight
     }
 
     /// <summary>
-    /// The end of a second copy of the formula starting at z: the same
+    /// The end of a second copy of the formula starting at <paramref name="start"/>: the same
     /// characters in any order, negated symbols counting as their plain
     /// form. Null where the formula has fewer than two visible characters,
     /// no such copy follows, or the copy runs into a letter or digit.
     /// </summary>
-    private static int? DrawnCopyEnd(int[] need, int[] s, int z)
+    private static int? DrawnCopyEnd(int[] need, int[] s, int start)
     {
-        var should = new Dictionary<int, int>();
+        var expected = new Dictionary<int, int>();
         var count = 0;
         foreach (var u in need)
         {
             if (!IsInvisible(u))
             {
                 // The copy is counted as a multiset of plain forms, so "a≠b" is matched by "b=a".
-                should[DrawnAs(u)] = should.GetValueOrDefault(DrawnAs(u)) + 1;
+                expected[DrawnAs(u)] = expected.GetValueOrDefault(DrawnAs(u)) + 1;
                 count++;
             }
         }
@@ -349,7 +349,7 @@ public static class FormulaHighlight
             return null;
         }
 
-        var k = z;
+        var k = start;
         // The scan stops as soon as every expected character has been seen; any unexpected visible
         // character ends the search with null.
         while (count > 0 && k < s.Length)
@@ -361,12 +361,12 @@ public static class FormulaHighlight
             }
 
             var drawn = DrawnAs(u);
-            if (!should.TryGetValue(drawn, out var wanted) || wanted <= 0)
+            if (!expected.TryGetValue(drawn, out var wanted) || wanted <= 0)
             {
                 return null;
             }
 
-            should[drawn] = wanted - 1;
+            expected[drawn] = wanted - 1;
             count--;
         }
 

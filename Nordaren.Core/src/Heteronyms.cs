@@ -23,7 +23,7 @@ public static class Heteronyms
         // nothing is tokenised.
         if (s.Length == 0 || !Candidate.IsMatch(s)) return s;
         var sen = new Sentence(s);
-        var b = new StringBuilder(s);
+        var sb = new StringBuilder(s);
         for (int i = sen.Count - 1; i >= 0; i--) // right to left so earlier offsets stay valid
         {
             string rep;
@@ -44,15 +44,15 @@ public static class Heteronyms
             if (orig.Length > 1 && orig.All(c => !char.IsLetter(c) || char.IsUpper(c))) continue;
             // Keeps a leading capital, e.g. "Wound up" becomes "Wownd up" and "Tears rolled"
             // becomes "Tiers rolled"; the rest of the respelling stays lower case.
-            var rep2 = char.IsUpper(orig, 0)
+            var cased = char.IsUpper(orig, 0)
                 ? char.ToUpperInvariant(rep[0]) + rep[1..]
                 : rep;
             // Replacements differ in length ("read" → "red" is one shorter, "wind" → "wined" one
             // longer), so working right to left keeps every earlier offset in Words valid against
             // the builder.
-            b.Remove(pos, len).Insert(pos, rep2);
+            sb.Remove(pos, len).Insert(pos, cased);
         }
-        return b.ToString();
+        return sb.ToString();
     }
 
     private static readonly HashSet<string> Perfect = new() { "have", "has", "had", "having", "haven't", "hasn't", "hadn't" };
@@ -314,10 +314,10 @@ public static class Heteronyms
 
         private static string TrimSpaces(string s)
         {
-            int a = 0, b = s.Length;
-            while (a < b && IsSpace(s[a])) a++;
-            while (b > a && IsSpace(s[b - 1])) b--;
-            return s[a..b];
+            int start = 0, end = s.Length;
+            while (start < end && IsSpace(s[start])) start++;
+            while (end > start && IsSpace(s[end - 1])) end--;
+            return s[start..end];
         }
 
         /// <summary>

@@ -127,8 +127,8 @@ public static class MarkLocator
                 {
                     match = Match(units[w], p, stream);
                     // An annotation may stand between the last match and this word.
-                    int a = SkipMarkup(p, stream);
-                    if (match is null && a != p) match = Match(units[w], a, stream);
+                    int pastMarkup = SkipMarkup(p, stream);
+                    if (match is null && pastMarkup != p) match = Match(units[w], pastMarkup, stream);
 
                     // Otherwise search ahead for the word's first letter, within the cap, and
                     // accept a hit only when the following words match on from it.
@@ -141,9 +141,9 @@ public static class MarkLocator
                         if (stream[s].U != units[w][0]) continue;
                         var first = Match(units[w], s, stream);
                         if (first is null) continue;
-                        var (end2, h2) = first.Value;
+                        var (firstEnd, _) = first.Value;
                         int seen = units[w].Length;
-                        int next = end2;
+                        int next = firstEnd;
                         int k = w + 1;
                         bool rest = true;
                         // A far hit is kept only once at least 12 units, counting this word, match
@@ -165,9 +165,9 @@ public static class MarkLocator
                         if (rest) match = first;
                     }
                 }
-                if (match is { } m2)
+                if (match is { } matched)
                 {
-                    (p, var hits) = m2;
+                    (p, var hits) = matched;
                     misses = 0;
                     line.Add(new(words[w], BuildPieces(hits, stream)));
                 }
@@ -238,7 +238,7 @@ public static class MarkLocator
     /// <summary>Consecutive hits become one piece per run — a gap ends a piece, and so does a skipped unit.</summary>
     private static List<WordPiece> BuildPieces(List<Hit> hits, List<Unit> stream)
     {
-        var o = new List<WordPiece>();
+        var pieces = new List<WordPiece>();
         int first = -1, last = -1;
         foreach (var h in hits)
         {
@@ -247,20 +247,20 @@ public static class MarkLocator
             // between them, so Offset..last Offset is a single span in one run.
             if (first >= 0 && !h.Skipped && !u.GapBefore && u.Run == stream[last].Run)
             { last = h.Pos; continue; }
-            PieceFor(ref o, ref first, ref last, stream);
+            AddPiece(ref pieces, ref first, ref last, stream);
             first = h.Pos; last = h.Pos;
         }
-        PieceFor(ref o, ref first, ref last, stream);
-        return o;
+        AddPiece(ref pieces, ref first, ref last, stream);
+        return pieces;
     }
 
-    private static void PieceFor(ref List<WordPiece> o, ref int first, ref int last, List<Unit> stream)
+    private static void AddPiece(ref List<WordPiece> pieces, ref int first, ref int last, List<Unit> stream)
     {
         if (first < 0) return;
-        var a = stream[first]; var b = stream[last];
+        var firstUnit = stream[first]; var lastUnit = stream[last];
         // The length runs through the last hit's offset. Invisible characters the stream dropped
         // inside that span are kept in the range.
-        o.Add(new(a.Run, new(a.Offset, b.Offset - a.Offset + 1)));
+        pieces.Add(new(firstUnit.Run, new(firstUnit.Offset, lastUnit.Offset - firstUnit.Offset + 1)));
     }
 
     /// <summary>

@@ -223,16 +223,16 @@ public static class MathMarkup
                 return kids.Count == 0 ? null : Tree(kids[0], depth + 1);
             // A line thickness of zero in any unit (0, 0.0, 0px, 0%) reads as a binomial, e.g. n
             // choose k, rather than a fraction.
-            case "mfrac" when kids.Count == 2 && el.Attributes.TryGetValue("linethickness", out var lt)
-                            && Regex.IsMatch(lt, @"^\s*0+(\.0*)?\s*([a-z]+|%)?\s*$", RegexOptions.IgnoreCase):
+            case "mfrac" when kids.Count == 2 && el.Attributes.TryGetValue("linethickness", out var lineThickness)
+                            && Regex.IsMatch(lineThickness, @"^\s*0+(\.0*)?\s*([a-z]+|%)?\s*$", RegexOptions.IgnoreCase):
                 return MathNode.Row(Child(kids[0], depth), MathNode.MText("choose"), Child(kids[1], depth));
         }
         // A shape is only built when the count is exact. Otherwise the element falls through and
         // its parts are spoken as a layout.
-        if (Pairs.TryGetValue(name, out var pk) && kids.Count == 2)
-            return Make(pk, new[] { Child(kids[0], depth), Child(kids[1], depth) });
-        if (Triples.TryGetValue(name, out var tk) && kids.Count == 3)
-            return Make(tk, new[] { Child(kids[0], depth), Child(kids[1], depth), Child(kids[2], depth) });
+        if (Pairs.TryGetValue(name, out var pairKind) && kids.Count == 2)
+            return Make(pairKind, new[] { Child(kids[0], depth), Child(kids[1], depth) });
+        if (Triples.TryGetValue(name, out var tripleKind) && kids.Count == 3)
+            return Make(tripleKind, new[] { Child(kids[0], depth), Child(kids[1], depth), Child(kids[2], depth) });
         switch (name)
         {
             case "msqrt":
@@ -246,15 +246,15 @@ public static class MathMarkup
                 foreach (var c in kids)
                 {
                     // A row is read cell by cell; a labelled row's first child is its label.
-                    var ground = c.Name == "mtr" || c.Name == "mlabeledtr";
-                    var rows = ground ? c.Elements.ToList() : new List<Element> { c };
+                    var isTableRow = c.Name == "mtr" || c.Name == "mlabeledtr";
+                    var rowCells = isTableRow ? c.Elements.ToList() : new List<Element> { c };
                     // The label is skipped.
-                    if (c.Name == "mlabeledtr") rows = rows.Skip(1).ToList();
-                    foreach (var row in rows)
+                    if (c.Name == "mlabeledtr") rowCells = rowCells.Skip(1).ToList();
+                    foreach (var cell in rowCells)
                     {
                         // Cells sit two levels below the table, through the row, so depth advances
                         // by 2.
-                        var n = Tree(row, depth + 2);
+                        var n = Tree(cell, depth + 2);
                         if (n != null && MathSpeech.Words(n).Length > 0)
                         {
                             // A comma separates cells, except before a cell that opens with a
@@ -269,16 +269,16 @@ public static class MathMarkup
             }
             case "mfenced":
             {
-                var o = el.Attributes.GetValueOrDefault("open") ?? "(";
-                var c2 = el.Attributes.GetValueOrDefault("close") ?? ")";
+                var open = el.Attributes.GetValueOrDefault("open") ?? "(";
+                var close = el.Attributes.GetValueOrDefault("close") ?? ")";
                 // Whitespace in separators is ignored. With fewer separators than gaps, the last
                 // separator repeats: separators ";," and four parts give ; , , .
                 var sep = new string((el.Attributes.GetValueOrDefault("separators") ?? ",").Where(ch => !char.IsWhiteSpace(ch)).ToArray());
-                var parts = new List<MathNode> { MathNode.Mo(o) };
+                var parts = new List<MathNode> { MathNode.Mo(open) };
                 var inner = Parts(el, depth);
                 for (var i = 0; i < inner.Count; i++)
                 { if (i > 0 && sep.Length > 0) parts.Add(MathNode.Mo(sep[Math.Min(i - 1, sep.Length - 1)].ToString())); parts.Add(inner[i]); }
-                parts.Add(MathNode.Mo(c2));
+                parts.Add(MathNode.Mo(close));
                 return MathNode.Row(parts);
             }
         }

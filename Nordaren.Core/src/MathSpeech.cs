@@ -457,13 +457,13 @@ public static class MathSpeech
             return [];
         }
 
-        var digit = Chars(s);
+        var chars = Chars(s);
 
         // A minus only reads "negative" when a digit follows it; a lone "-" or "-x" is kept as
         // written.
-        if (digit.Count > 1 && MinusSigns.Contains(digit[0]) && IsNumber(digit[1]))
+        if (chars.Count > 1 && MinusSigns.Contains(chars[0]) && IsNumber(chars[1]))
         {
-            return ["negative", s[digit[0].Length..]];
+            return ["negative", s[chars[0].Length..]];
         }
 
         return [s];
@@ -930,9 +930,9 @@ public static class MathSpeech
 
                 // An extremum is only named when its subscript says something; otherwise it reads
                 // as its letters.
-                if (ExtremumName(parts[0]) is { } role && LeafCount(parts[1]) > 0)
+                if (ExtremumName(parts[0]) is { } extremum && LeafCount(parts[1]) > 0)
                 {
-                    return [Piece.W(role), Piece.W("over"), .. Speak(parts[1], ctx).Pieces];
+                    return [Piece.W(extremum), Piece.W("over"), .. Speak(parts[1], ctx).Pieces];
                 }
 
                 return null;
@@ -1050,13 +1050,13 @@ public static class MathSpeech
         if (operand.IsRowLike)
         {
             var items = Flatten(operand.Parts).Where(x => !IsBlank(x)).ToList();
-            var nondigit = Unwrap(b);
+            var unwrappedBase = Unwrap(b);
 
             // Only a whole exponent wrapped in one pair of parentheses on an identifier other than
             // e reads as "super", e.g. f^(n) gives "f super n"; e^(x) keeps "to the power of".
             if (items.Count >= 3 && OpText(items[0]) == "(" && ClosingBracket(items, 0) == items.Count - 1
-                                                            && nondigit.Kind == MathKind.Identifier
-                                                            && Trimmed(Plain(nondigit.Value)) != "e")
+                                                            && unwrappedBase.Kind == MathKind.Identifier
+                                                            && Trimmed(Plain(unwrappedBase.Value)) != "e")
             {
                 return new Said(
                     [Piece.W("super"), .. SpeakRow(items.GetRange(1, items.Count - 2), ctx).Pieces],
@@ -1073,8 +1073,8 @@ public static class MathSpeech
     /// the index has no such name.
     public static string? RootName(MathNode index)
     {
-        var index2 = Unwrap(index);
-        var text = LeafText(index2);
+        var unwrapped = Unwrap(index);
+        var text = LeafText(unwrapped);
 
         if (string.IsNullOrEmpty(text))
         {
@@ -1100,7 +1100,7 @@ public static class MathSpeech
 
         // A single-letter index reads with "-th", Greek letters by name: n gives "n-th", ν gives
         // "nu-th".
-        if (index2.Kind == MathKind.Identifier && chars.Count == 1 && IsLetter(chars[0]))
+        if (unwrapped.Kind == MathKind.Identifier && chars.Count == 1 && IsLetter(chars[0]))
         {
             return Greek.GetValueOrDefault(chars[0]) is { } greek
                 ? $"{greek}-th"
@@ -1371,7 +1371,7 @@ public static class MathSpeech
             if (b.Kind == MathKind.Number)
             {
                 var digits = Trimmed(Plain(b.Value));
-                var comma = false;
+                var joined = false;
 
                 while (result.Count > 0 && result[^1].Kind == MathKind.Number)
                 {
@@ -1388,10 +1388,10 @@ public static class MathSpeech
 
                     digits = prev + digits;
                     result.RemoveAt(result.Count - 1);
-                    comma = true;
+                    joined = true;
                 }
 
-                if (comma)
+                if (joined)
                 {
                     result.Add(WithBase(item, MathNode.Mn(digits)));
                     continue;
@@ -1526,7 +1526,7 @@ public static class MathSpeech
                 [.. BaseWords(parts[0], ctx), Piece.W("sub"), .. SubWords(parts[1], ctx)],
                 LeafCount(parts[1]) > 1),
 
-            MathKind.SubSup => Sub2(node, ctx),
+            MathKind.SubSup => SubSup(node, ctx),
             MathKind.Under => Under(node, ctx),
             MathKind.Over => Over(node, ctx),
 
@@ -1623,29 +1623,29 @@ public static class MathSpeech
         var d = Unwrap(den);
 
         // A small whole number over a small denominator reads as a fraction part: "3 quarters".
-        if (n.Kind == MathKind.Number && d.Kind == MathKind.Number && LeafText(n) is { } num2
-            && LeafText(d) is { } den2 && num2.Length is >= 1 and <= 3
-            && num2.All(char.IsAsciiDigit) && FractionParts.TryGetValue(den2, out var part))
+        if (n.Kind == MathKind.Number && d.Kind == MathKind.Number && LeafText(n) is { } numText
+            && LeafText(d) is { } denText && numText.Length is >= 1 and <= 3
+            && numText.All(char.IsAsciiDigit) && FractionParts.TryGetValue(denText, out var part))
         {
-            return new Said([Piece.W(num2), Piece.W(num2 == "1" ? part.Single : part.Plural)], false);
+            return new Said([Piece.W(numText), Piece.W(numText == "1" ? part.Single : part.Plural)], false);
         }
 
-        var whole = IsSimple(num);
-        var over = IsSimple(den);
+        var simpleNumerator = IsSimple(num);
+        var simpleDenominator = IsSimple(den);
         // "the fraction" opens a marked fraction with a compound numerator; otherwise "all over"
         // marks where a compound numerator ends.
-        var titled = marked && !whole;
+        var titled = marked && !simpleNumerator;
 
         var words = titled ? new List<Piece> { Piece.W("the fraction") } : [];
 
         words.AddRange(Speak(num, ctx).Pieces);
 
-        if (!whole)
+        if (!simpleNumerator)
         {
             words.Add(Piece.Pause);
         }
 
-        if (!whole && !titled)
+        if (!simpleNumerator && !titled)
         {
             words.Add(Piece.W("all"));
         }
@@ -1654,7 +1654,7 @@ public static class MathSpeech
 
         var denominator = Speak(den, ctx).Pieces;
 
-        if (!over)
+        if (!simpleDenominator)
         {
             // A denominator that already begins "the quantity" from its own bracket group is not
             // prefixed a second time.
@@ -1668,7 +1668,7 @@ public static class MathSpeech
 
         // A compound denominator requests a pause after the fraction so that what follows is not
         // heard as part of it.
-        return new Said(words, !over);
+        return new Said(words, !simpleDenominator);
     }
 
     /// A root with its index named where it can be.
@@ -1696,17 +1696,17 @@ public static class MathSpeech
         return new Said([.. said, .. power.Pieces], power.Pause);
     }
 
-    private static Said Sub2(MathNode node, Context ctx)
+    private static Said SubSup(MathNode node, Context ctx)
     {
         var part = node.Parts;
         var said = BaseWords(part[0], ctx);
         var sub = Piece.W("sub");
-        var subsub = SubWords(part[1], ctx);
+        var subscript = SubWords(part[1], ctx);
 
         // The subscript is built first and the base inserted in front afterwards; the order of the
         // spoken result is base, "sub", subscript, optional pause, power.
-        var words = new List<Piece>(1 + said.Count + subsub.Count) { sub };
-        words.AddRange(subsub);
+        var words = new List<Piece>(1 + said.Count + subscript.Count) { sub };
+        words.AddRange(subscript);
 
         if (LeafCount(part[1]) > 1)
         {
@@ -1786,7 +1786,7 @@ public static class MathSpeech
 
         var words = new List<Piece>();
         var atStart = true;
-        var openedParen = false;
+        var pauseAfter = false;
         var factor = false;
         var quantity = false;
         var operand = false;
@@ -1827,11 +1827,11 @@ public static class MathSpeech
 
                 words.Add(Piece.W(leftBar));
                 words.AddRange(SpeakRow(content, inner).Pieces);
-                // openedParen is reported to the caller as the row's Pause flag, so a one-leaf
+                // pauseAfter is reported to the caller as the row's Pause flag, so a one-leaf
                 // group such as |x| asks for no pause after it.
-                openedParen = LeafCount(MathNode.Row(content)) > 1;
+                pauseAfter = LeafCount(MathNode.Row(content)) > 1;
 
-                if (openedParen && spoken[rightBar + 1])
+                if (pauseAfter && spoken[rightBar + 1])
                 {
                     words.Add(Piece.Pause);
                 }
@@ -1863,7 +1863,7 @@ public static class MathSpeech
                     words.AddRange(SpeakRow(items.GetRange(i + 1, mark), inner).Pieces);
                     words.Add(Piece.W("such that"));
                     words.AddRange(SpeakRow(items.GetRange(i + 2 + mark, closing - (i + 2 + mark)), inner).Pieces);
-                    openedParen = true;
+                    pauseAfter = true;
 
                     if (spoken[closing + 1])
                     {
@@ -1886,7 +1886,7 @@ public static class MathSpeech
 
                     words.Add(Piece.W("the quantity"));
                     words.AddRange(SpeakRow(inside, inner).Pieces);
-                    openedParen = true;
+                    pauseAfter = true;
 
                     if (spoken[closing + 1])
                     {
@@ -1926,7 +1926,7 @@ public static class MathSpeech
                 // What follows a lead phrase is its argument, so the row starts afresh as after a
                 // relation.
                 atStart = true;
-                openedParen = false;
+                pauseAfter = false;
                 factor = false;
                 atRelation = true;
                 quantity = false;
@@ -1982,7 +1982,7 @@ public static class MathSpeech
                 barClosed = false;
                 juxtaposition = false;
                 atRelation = Relations.Contains(oper);
-                openedParen = false;
+                pauseAfter = false;
 
                 // A colon followed by an equals sign is one sign: a definition.
                 if (oper == ":" && i + 1 < items.Count && OpText(items[i + 1]) == "=")
@@ -2032,7 +2032,7 @@ public static class MathSpeech
             }
             else
             {
-                var quantityed = IsQuantityScript(item);
+                var quantityScript = IsQuantityScript(item);
                 // A fraction takes "the fraction" only when it follows an operand rather than a
                 // relation or the row's start, and only when its numerator is not simple.
                 var said = item.Kind == MathKind.Frac
@@ -2040,7 +2040,7 @@ public static class MathSpeech
                     : Speak(item, ctx);
 
                 var isText = false;
-                var isLabel = false;
+                var isRoot = false;
                 // Only a letter or digit identifier, other than a differential d, is
                 // multiplied after a quantity.
                 var single = true;
@@ -2058,7 +2058,7 @@ public static class MathSpeech
                 }
                 else if (item.Kind is MathKind.Sqrt or MathKind.Root)
                 {
-                    isLabel = true;
+                    isRoot = true;
                 }
 
                 if (said.Pieces.Count > 0 && !isText)
@@ -2066,12 +2066,12 @@ public static class MathSpeech
                     // A scripted bracket group is multiplied after any factor; any other item only
                     // after a quantity and only when it is a single letter or digit identifier, so
                     // "(a+b)x" reads "times x" but "(a+b) dx" does not.
-                    var nowJuxtaposed = quantityed ? factor : (quantity && single);
+                    var nowJuxtaposed = quantityScript ? factor : (quantity && single);
                     // A root right after a letter, number or scripted operand is multiplied, e.g.
                     // "2√x" gives "2 times the square root of x".
-                    var afterIndex = !quantityed && isLabel && operand;
+                    var rootAfterOperand = !quantityScript && isRoot && operand;
 
-                    if (nowJuxtaposed || afterIndex)
+                    if (nowJuxtaposed || rootAfterOperand)
                     {
                         Times();
                     }
@@ -2079,7 +2079,7 @@ public static class MathSpeech
 
                 if (said.Pieces.Count > 0)
                 {
-                    openedParen = said.Pause;
+                    pauseAfter = said.Pause;
                 }
 
                 words.AddRange(said.Pieces);
@@ -2097,8 +2097,8 @@ public static class MathSpeech
                     juxtaposition = false;
                     // Only numbers and bracketed-base scripts become factors; plain letters do
                     // not, so "2x" reads without "times".
-                    factor = item.Kind == MathKind.Number || quantityed;
-                    quantity = quantityed;
+                    factor = item.Kind == MathKind.Number || quantityScript;
+                    quantity = quantityScript;
                     operand = item.Kind is (MathKind.Identifier or MathKind.Number
                                               or MathKind.Sup or MathKind.Sub
                                               or MathKind.SubSup) && !IsFunctionName(item);
@@ -2110,7 +2110,7 @@ public static class MathSpeech
             }
         }
 
-        return new Said(words, openedParen);
+        return new Said(words, pauseAfter);
     }
 
     /// Two or more dots in a row become a single ellipsis.
@@ -2199,7 +2199,7 @@ public static class MathSpeech
 
     private static string Join(List<Piece> pieces)
     {
-        static bool Stop(char i) => i is ',' or '.' or ';';
+        static bool Stop(char c) => c is ',' or '.' or ';';
 
         var result = new StringBuilder();
         var pending = false;

@@ -9,7 +9,7 @@ public sealed record OcrWord(string Text, ScreenRect Rect, int Start, int Length
     public int End => Start + Length;
 }
 
-/// <summary>Pre-PointedAt-style: engine text kept VERBATIM; Rect NORMALIZED y-down.</summary>
+/// <summary>Engine text kept VERBATIM; Rect NORMALIZED y-down.</summary>
 public sealed record OcrLine(string Text, ScreenRect Rect, double Confidence,
                              IReadOnlyList<OcrWord> Words)
 {

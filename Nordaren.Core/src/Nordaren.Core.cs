@@ -266,7 +266,7 @@ public sealed class ListeningStats
     /// <summary>Words per local day (yyyy-MM-dd), pruned to the last 400 days.</summary>
     public Dictionary<string, int> DailyWords { get; set; } = new();
 
-    /// <summary>Lifetime totals with every OTHER Nordaren PC's quintessence folded in.</summary>
+    /// <summary>Lifetime totals with every OTHER Nordaren PC's summary folded in.</summary>
     public ListeningStats With(SharedListening? others)
     {
         // Returns this same instance, not a copy, when there is nothing to merge.
@@ -396,7 +396,7 @@ public sealed record HistoryGroup(string AppName, string AppId, bool WasSelectio
 }
 
 /// <summary>
-/// The quintessence of every OTHER Nordaren PC on the same Google account:
+/// The summary of every OTHER Nordaren PC on the same Google account:
 /// one line in the shared log, merged by summing. Lossless for everything
 /// stats actually needs — totals, wpm (seconds kept), per-day words
 /// (the streak) — in a few KB however long you listen.

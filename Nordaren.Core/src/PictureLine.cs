@@ -106,9 +106,9 @@ public sealed class InkPrint : IEquatable<InkPrint>
                 // and 255. The first byte of each pixel gets the weight of 77.
                 int luma = (77 * pixels[i] + 150 * pixels[i + 1] + 29 * pixels[i + 2]) >> 8;
                 // The integer scaling spreads the w pixel columns evenly over the buckets, and
-                // plane always stays below across.
-                int plane = x * across / w;
-                columns[plane] += luma; columnCount[plane]++;
+                // bucket always stays below across.
+                int bucket = x * across / w;
+                columns[bucket] += luma; columnCount[bucket]++;
                 rowSum += luma;
             }
             // Each row band sums every pixel in the row, so it is divided by w pixels for each row

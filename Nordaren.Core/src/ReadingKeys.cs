@@ -110,7 +110,7 @@ public static class ReadingKeys
         // taken as Windows' own shortcuts.
         if ((mods & KeyMods.Win) != 0)
             return vk is (>= '0' and <= '9') or (>= 'A' and <= 'Z') or (>= 186 and <= 191) // OEM_1..OEM_7
-                or 13 or 32 or 37 or 38 or 39 or 40 or 44 or 36 or 19 or 9;
+                or 13 or 32 or 37 or 38 or 39 or 40 or 44 or 36 or Pause or 9;
 
         // Hold Alt alone and Tab cycles the windows, Space opens the title bar's menu,
         // Print Screen captures the window and F4 closes it.

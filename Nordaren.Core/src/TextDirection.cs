@@ -14,7 +14,7 @@ public static class TextDirection
     /// </summary>
     public static bool IsRightToLeft(string s)
     {
-        var strong = 0;
+        var rtl = 0;
         var ltr = 0;
         foreach (var u in s.EnumerateRunes())
         {
@@ -29,7 +29,7 @@ public static class TextDirection
                 or >= 0xFB1D and <= 0xFDFF or >= 0xFE70 and <= 0xFEFF
                 or >= 0x10800 and <= 0x10FFF or >= 0x1E800 and <= 0x1EFFF)
             {
-                strong++;
+                rtl++;
             }
             else
             {
@@ -38,6 +38,6 @@ public static class TextDirection
         }
 
         // Strict majority: a tie, and a string with no letters at all, reads left to right.
-        return strong > ltr;
+        return rtl > ltr;
     }
 }

@@ -79,19 +79,19 @@ public static partial class TextSegmenter
         "three", "four", "five", "real", "state", "end", "user", "first", "second", "third",
         "all", "semi", "sub", "inter", "over",
     };
-    public static string JoinWrappedLines(string a, string b)
+    public static string JoinWrappedLines(string previous, string next)
     {
         // This matches the hyphen case in IsHardWrap, so every hyphen join that IsHardWrap allows
         // is handled here. Anything else is joined with one space.
-        if (a.EndsWith('-') && a.Length > 1 && char.IsLetter(a[^2]) && b.Length > 0 && char.IsLower(b[0]))
+        if (previous.EndsWith('-') && previous.Length > 1 && char.IsLetter(previous[^2]) && next.Length > 0 && char.IsLower(next[0]))
         {
-            var stem = a[..^1];
+            var stem = previous[..^1];
             int start = stem.Length;
             while (start > 0 && char.IsLetter(stem[start - 1])) start--;
             var prefix = stem[start..].ToLowerInvariant();
-            return CompoundPrefixes.Contains(prefix) ? a + b : stem + b;
+            return CompoundPrefixes.Contains(prefix) ? previous + next : stem + next;
         }
-        return a + " " + b;
+        return previous + " " + next;
     }
 
     // Abbreviations that end with a period but do not end a sentence.
@@ -128,18 +128,18 @@ public static partial class TextSegmenter
         if (start < text.Length) ranges.Add((start, text.Length - start));
         // A range that ends in a known abbreviation or a single initial is not
         // a sentence end and is joined to the range after it.
-        var ends = new List<(int, int)>();
+        var merged = new List<(int, int)>();
         foreach (var r in ranges)
         {
             // Each range is tested against the accumulated one before it. "Dr. Smith left." and
             // "He came." give "Dr." followed by "Smith left." plus "He came.", and the first two
             // are merged.
-            if (ends.Count > 0 && EndsWithAbbreviation(text.Substring(ends[^1].Item1, ends[^1].Item2)))
-                ends[^1] = (ends[^1].Item1, r.At + r.Length - ends[^1].Item1);
+            if (merged.Count > 0 && EndsWithAbbreviation(text.Substring(merged[^1].Item1, merged[^1].Item2)))
+                merged[^1] = (merged[^1].Item1, r.At + r.Length - merged[^1].Item1);
             else
-                ends.Add(r);
+                merged.Add(r);
         }
-        return ends;
+        return merged;
     }
     // A lowercase word after a terminator is never a sentence start.
     public static List<string> Sentences(string text) =>

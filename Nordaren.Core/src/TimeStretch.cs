@@ -225,7 +225,7 @@ public static class TimeStretch
         for (var i = 0; i < outLength; i++)
         {
             // Rounded and clamped so overlapped sums out of range saturate instead of wrapping.
-            var bits = (short)Math.Clamp(Math.Round(output[i]), (double)short.MinValue, short.MaxValue);
+            var bits = (short)Math.Clamp(Math.Round(output[i]), short.MinValue, short.MaxValue);
             result[2 * i] = (byte)bits; result[2 * i + 1] = (byte)(bits >> 8);
         }
         return result;

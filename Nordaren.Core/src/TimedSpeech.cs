@@ -50,17 +50,17 @@ public sealed class TimedSpeechReader
         int at = 0;
         while (_count - at >= 5)
         {
-            byte zone = _held[at];
+            byte kind = _held[at];
             // The high byte is shifted into bit 31, so a length of 0x80000000 or more is negative
             // and is rejected below, as is anything over LongestPiece.
             int length = (_held[at + 1] << 24) | (_held[at + 2] << 16) | (_held[at + 3] << 8) | _held[at + 4];
             // A bad header throws at once, even when earlier frames in this call were read. Those
             // pieces are lost, and the buffer keeps them unread.
-            if ((zone != 1 && zone != 2) || length < 0 || length > LongestPiece)
+            if ((kind != 1 && kind != 2) || length < 0 || length > LongestPiece)
                 throw new TimedSpeechException();
             if (_count - at < 5 + length) break;
             var body = _held.AsSpan(at + 5, length);
-            if (zone == 1)
+            if (kind == 1)
             {
                 // An empty audio frame is consumed but yields no piece.
                 if (length > 0)
