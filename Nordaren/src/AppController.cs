@@ -468,8 +468,8 @@ internal sealed class AppController : IDisposable
     {
         // The key is recognised by its scan code, so it is recorded as BelowEsc whatever virtual
         // key the layout reports for it.
-        var bare = scanCode == 41;
-        var refused = ReadingKeys.Refusal(vk, mods, bare) ?? ReadingKeys.WindowsRefusal(mods);
+        var belowEsc = scanCode == ReadingKeys.BelowEscScanCode;
+        var refused = ReadingKeys.Refusal(vk, mods, belowEsc) ?? ReadingKeys.WindowsRefusal(mods);
         if (refused is not null) { return refused; }
         var own = OwnShortcut(vk, mods);
         if (own is not null) { return own.Value.Label + " is Nordaren’s shortcut to " + own.Value.Purpose + ". Choose another combination."; }
@@ -480,8 +480,8 @@ internal sealed class AppController : IDisposable
         { return "On this keyboard that combination types a character (AltGr). Choose another one."; }
         // Choices that have their own HoldKeyChoice value are stored as that value. Any other key
         // is stored as Custom with its virtual key code.
-        if (bare) { Settings.HoldKeyValue = HoldKeyChoice.BelowEsc; }
-        else if (vk == 117) { Settings.HoldKeyValue = HoldKeyChoice.F6; }
+        if (belowEsc) { Settings.HoldKeyValue = HoldKeyChoice.BelowEsc; }
+        else if (vk == ReadingKeys.F6) { Settings.HoldKeyValue = HoldKeyChoice.F6; }
         else
         {
             Settings.HoldKeyCode = vk;
@@ -974,7 +974,7 @@ internal sealed class AppController : IDisposable
         // The new blocks are appended to the marker's own block list only when this is still the
         // current reading. Chunks are numbered from all.Count, so their indexes continue after the
         // blocks already being marked.
-        if (below.blocks is { Count: > 0 } blocks && marks?.Blocks is { } all && generation == Session.Reading)
+        if (below.blocks is { Count: > 0 } blocks && marks?.Blocks is { } all && generation == Session.ReadingGeneration)
         {
             more = MarkSource.Chunks(blocks, all.Count);
             all.AddRange(blocks);
@@ -1177,9 +1177,9 @@ internal sealed class AppController : IDisposable
         (Settings.PremiumVoiceId, Settings.PremiumVoiceName) = DefaultPremiumVoice.Choose(voices.Select(v => (v.Id, v.Name)));
     }
 
-    public void UsePremiumVoice(PremiumVoice v)
+    public void UsePremiumVoice(PremiumVoice voice)
     {
-        Settings.PremiumVoiceId = v.Id; Settings.PremiumVoiceName = v.Name; Settings.PremiumEnabled = true;
+        Settings.PremiumVoiceId = voice.Id; Settings.PremiumVoiceName = voice.Name; Settings.PremiumEnabled = true;
         Settings.Save();
         PremiumStatus = null;
         Changed?.Invoke();

@@ -38,7 +38,7 @@ internal sealed class ReadingSession
     /// </summary>
     private void KeepSpeech(WindowsSpeech speech)
     {
-        // Если что-то ещё лежало, то лишнее закрываем, чтобы не продолжать потреблять ресурсы.
+        // An engine already kept there is disposed, so it stops holding resources.
         Interlocked.Exchange(ref _spareSpeech, speech)?.Dispose();
     }
 
@@ -80,7 +80,7 @@ internal sealed class ReadingSession
 
     /// The generation BeginPreparing gave the reading. Skip counts a new generation for its loop,
     /// but what is appended to the reading still carries this one.
-    public int Reading { get; private set; }
+    public int ReadingGeneration { get; private set; }
 
     public bool IsActive => State != ReadingState.Idle;
 
@@ -231,8 +231,8 @@ internal sealed class ReadingSession
             return;
         }
 
-        // Покидаем озвучиваемое предложение только после 400 мс тишины, чтобы
-        // короткие паузы между клипами не давали ложных отчётов.
+        // The sentence being spoken is left only after 400 ms of silence, so that the short
+        // pauses between clips give no false reports.
         _silentSince ??= DateTime.UtcNow;
 
         if (DateTime.UtcNow - _silentSince > TimeSpan.FromSeconds(0.4))
@@ -407,7 +407,7 @@ internal sealed class ReadingSession
         // Any reading still going is torn down before the new generation is counted.
         Halt();
         Generation++;
-        Reading = Generation;
+        ReadingGeneration = Generation;
         _sinceKey.Restart();
         _keyLate = keyLateMs;
         _firstSoundAt = -1;
@@ -432,7 +432,7 @@ internal sealed class ReadingSession
     public void Append(IReadOnlyList<SpeechChunk> more, int generation)
     {
         // Only a list Start copied can grow; a late append for an older reading is dropped.
-        if (generation != Reading || !IsActive || !_moreComing || _chunks is not List<SpeechChunk> chunks || more.Count == 0)
+        if (generation != ReadingGeneration || !IsActive || !_moreComing || _chunks is not List<SpeechChunk> chunks || more.Count == 0)
         {
             return;
         }
@@ -451,7 +451,7 @@ internal sealed class ReadingSession
 
     public void FinishAppending(int generation)
     {
-        if (generation != Reading || !_moreComing)
+        if (generation != ReadingGeneration || !_moreComing)
         {
             return;
         }
@@ -562,7 +562,7 @@ internal sealed class ReadingSession
 
                     // Streamed audio waits until 4896 bytes are queued so playback doesn't stall
                     // right after starting.
-                    if (!playing && (!more || queued >= 4896))
+                    if (!playing && (!more || queued >= AudioOutput.FullBuffersBytes))
                     {
                         Go();
                     }
@@ -616,7 +616,7 @@ internal sealed class ReadingSession
 
                 // A short first streamed piece gets 60 ms for more to arrive before playback
                 // starts anyway.
-                if (more && queued < 4896)
+                if (more && queued < AudioOutput.FullBuffersBytes)
                 {
                     waitForMore = new DispatcherTimer(DispatcherPriority.Send, _ui)
                     {
@@ -657,7 +657,7 @@ internal sealed class ReadingSession
                     await ahead.WaitAsync(ct);
 
                     var index = i;
-                    var heard = 0;
+                    var streamed = 0;
 
                     if (UsingPremium && _premium is { } premium)
                     {
@@ -674,7 +674,7 @@ internal sealed class ReadingSession
                                         return;
                                     }
 
-                                    heard += pcm.Length;
+                                    streamed += pcm.Length;
                                     Fill(new(PremiumSpeech.Format, pcm, words), index, more: true);
                                 },
                                 ct,
@@ -692,7 +692,7 @@ internal sealed class ReadingSession
 
                             // A premium sentence that gave no audio never starts a clip, so its
                             // slot is freed here.
-                            if (heard == 0)
+                            if (streamed == 0)
                             {
                                 ahead.Release();
                             }
@@ -716,7 +716,7 @@ internal sealed class ReadingSession
                             }
 
                             // A sentence with streamed audio is not read again by Windows' voice.
-                            if (heard > 0)
+                            if (streamed > 0)
                             {
                                 continue;
                             }
@@ -840,7 +840,7 @@ internal sealed class ReadingSession
         }
         else if (State == ReadingState.Preparing && Started)
         {
-            // Уже начато, но ещё не звучит: чтение начнётся сразу на паузе.
+            // Started but not yet heard: the reading starts paused.
             _holdAtStart = true;
         }
     }
