@@ -85,9 +85,9 @@ internal static partial class ChromiumMath
     /// <summary>
     /// The outermost <c>Math</c> element around a node, or null.
     /// </summary>
-    public static IUIAutomationElement? Around(IUIAutomation a, IUIAutomationElement e)
+    public static IUIAutomationElement? Around(IUIAutomation automation, IUIAutomationElement e)
     {
-        IUIAutomationTreeWalker w = a.RawViewWalker;
+        IUIAutomationTreeWalker w = automation.RawViewWalker;
         IUIAutomationElement? found = null;
         try
         {
@@ -114,16 +114,16 @@ internal static partial class ChromiumMath
     /// The previous siblings of the image and of its first few ancestors are tried;
     /// one that speaks ends the search.
     /// </remarks>
-    public static IUIAutomationElement? DrawnOrAround(IUIAutomation a, IUIAutomationElement e)
+    public static IUIAutomationElement? DrawnOrAround(IUIAutomation automation, IUIAutomationElement e)
     {
-        IUIAutomationElement? around = Around(a, e);
+        IUIAutomationElement? around = Around(automation, e);
         if (around != null) return around;
 
         try
         {
             if (e.CurrentControlType != UIA_ControlTypeIds.UIA_ImageControlTypeId) return null;
 
-            IUIAutomationTreeWalker w = a.RawViewWalker;
+            IUIAutomationTreeWalker w = automation.RawViewWalker;
             IUIAutomationElement? at = e;
             // Only the image and its first two ancestors are tried, so the search stays near the
             // image.
@@ -134,16 +134,16 @@ internal static partial class ChromiumMath
                 {
                     // A formula sibling may itself sit inside a larger formula, so the outermost
                     // one is returned.
-                    if (IsMath(before)) return Around(a, before) ?? before;
+                    if (IsMath(before)) return Around(automation, before) ?? before;
                     IUIAutomationElement? inside = before.FindFirst(
                         TreeScope.TreeScope_Descendants,
-                        a.CreateAndCondition(
-                            a.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_CustomControlTypeId),
-                            a.CreatePropertyCondition(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId, MathType)));
+                        automation.CreateAndCondition(
+                            automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_CustomControlTypeId),
+                            automation.CreatePropertyCondition(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId, MathType)));
                     if (inside != null) return inside;
                     // A sibling that speaks means text stands between the formula and the image,
                     // so the image is not treated as drawing it.
-                    if (Says(before.BuildUpdatedCache(NameAndType(a)))) return null;
+                    if (Says(before.BuildUpdatedCache(NameAndType(automation)))) return null;
                 }
                 at = w.GetParentElement(at);
             }
@@ -152,9 +152,9 @@ internal static partial class ChromiumMath
         return null;
     }
 
-    private static IUIAutomationCacheRequest NameAndType(IUIAutomation a)
+    private static IUIAutomationCacheRequest NameAndType(IUIAutomation automation)
     {
-        IUIAutomationCacheRequest r = a.CreateCacheRequest();
+        IUIAutomationCacheRequest r = automation.CreateCacheRequest();
         r.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
         r.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
         return r;
@@ -165,7 +165,7 @@ internal static partial class ChromiumMath
     /// the document, within a small budget of nodes, calls and time.
     /// </summary>
     public static List<Placed> From(
-        IUIAutomation a, Reader reader, IUIAutomationElement paragraph, int max = 40)
+        IUIAutomation automation, Reader reader, IUIAutomationElement paragraph, int max = 40)
     {
         var found = new List<Placed>();
         var clock = Stopwatch.StartNew();
@@ -180,9 +180,9 @@ internal static partial class ChromiumMath
 
         IUIAutomationCacheRequest Request(TreeScope scope)
         {
-            IUIAutomationCacheRequest r = a.CreateCacheRequest();
+            IUIAutomationCacheRequest r = automation.CreateCacheRequest();
             // Raw view is the complete tree; the control view prunes inline elements.
-            r.TreeFilter = a.RawViewCondition;
+            r.TreeFilter = automation.RawViewCondition;
             r.TreeScope = scope;
             r.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
             r.AddProperty(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId);
@@ -203,7 +203,7 @@ internal static partial class ChromiumMath
             // counts against the whole walk.
             while (stack.Count > 0 && found.Count < max && ++seen < 1500)
             {
-                var (e, path, parent, kids, mine) = stack.Pop();
+                var (e, path, parent, kids, index) = stack.Pop();
 
                 if (IsMath(e.CachedControlType, e))
                 {
@@ -211,15 +211,15 @@ internal static partial class ChromiumMath
                     // they are met rather than once the whole tree is in hand.
                     var (startsBlock, endsBlock) = kids == null || parent == null
                         ? (false, false)
-                        : Alone(parent, kids, mine);
+                        : Alone(parent, kids, index);
                     found.Add(new Placed(e, path, startsBlock, endsBlock));
                     continue;
                 }
 
-                IUIAutomationElementArray? no = e.GetCachedChildren();
+                IUIAutomationElementArray? children = e.GetCachedChildren();
                 // Pushed in reverse, so they come off in document order.
-                for (int i = (no?.Length ?? 0) - 1; i >= 0; i--)
-                    stack.Push((no!.GetElement(i), [.. path, i], e, no, i));
+                for (int i = (children?.Length ?? 0) - 1; i >= 0; i--)
+                    stack.Push((children!.GetElement(i), [.. path, i], e, children, i));
             }
         }
 
@@ -227,7 +227,7 @@ internal static partial class ChromiumMath
         {
             IUIAutomationCacheRequest light = Request(TreeScope.TreeScope_Element);
             IUIAutomationCacheRequest whole = Request(TreeScope.TreeScope_Subtree);
-            IUIAutomationTreeWalker walker = a.RawViewWalker;
+            IUIAutomationTreeWalker walker = automation.RawViewWalker;
 
             void Visit(IUIAutomationElement e, List<int> path)
             {
@@ -317,21 +317,21 @@ internal static partial class ChromiumMath
         // IAccessible service. A failed HRESULT or a null pointer both mean the object has no
         // attributes.
         if (acc is not IServiceProvider sp
-            || sp.QueryService(IID_IAccessible, IID_IAccessible2, out nint ab) != 0 || ab == 0)
+            || sp.QueryService(IID_IAccessible, IID_IAccessible2, out nint ia2) != 0 || ia2 == 0)
             return null;
 
         try
         {
             // Called through the vtable, since IAccessible2 has no managed definition here.
             var get = Marshal.GetDelegateForFunctionPointer<GetBstr>(
-                Marshal.ReadIntPtr(Marshal.ReadIntPtr(ab), GetAttributesSlot * IntPtr.Size));
+                Marshal.ReadIntPtr(Marshal.ReadIntPtr(ia2), GetAttributesSlot * IntPtr.Size));
             // A failing HRESULT or a null BSTR yields null rather than an empty dictionary.
-            if (get(ab, out nint bstr) != 0 || bstr == 0) return null;
+            if (get(ia2, out nint bstr) != 0 || bstr == 0) return null;
             // The BSTR belongs to the caller, so it is freed even when parsing throws.
             try { return MathMarkup.Ia2Attributes(Marshal.PtrToStringBSTR(bstr)); }
             finally { Marshal.FreeBSTR(bstr); }
         }
-        finally { Marshal.Release(ab); }
+        finally { Marshal.Release(ia2); }
     }
 
     /// <summary>
@@ -367,27 +367,27 @@ internal static partial class ChromiumMath
     /// <summary>
     /// Each <c>Math</c> element in a document, in document order.
     /// </summary>
-    public static List<IUIAutomationElement> All(IUIAutomation a, IUIAutomationElement document)
+    public static List<IUIAutomationElement> All(IUIAutomation automation, IUIAutomationElement document)
     {
         var r = new List<IUIAutomationElement>();
         try
         {
-            IUIAutomationCacheRequest req = a.CreateCacheRequest();
+            IUIAutomationCacheRequest req = automation.CreateCacheRequest();
             // Raw view, so formulas outside the control view are found too.
-            req.TreeFilter = a.RawViewCondition;
+            req.TreeFilter = automation.RawViewCondition;
             req.AddProperty(UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
             req.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
             req.AddProperty(UIA_PropertyIds.UIA_RuntimeIdPropertyId);
             // Math elements that are control elements or carry a name.
             IUIAutomationElementArray? all = document.FindAllBuildCache(
                 TreeScope.TreeScope_Descendants,
-                a.CreateAndConditionFromArray(
+                automation.CreateAndConditionFromArray(
                 [
-                    a.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_CustomControlTypeId),
-                    a.CreatePropertyCondition(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId, MathType),
-                    a.CreateOrCondition(
-                        a.CreatePropertyCondition(UIA_PropertyIds.UIA_IsControlElementPropertyId, true),
-                        a.CreateNotCondition(a.CreatePropertyCondition(UIA_PropertyIds.UIA_NamePropertyId, "")))
+                    automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_CustomControlTypeId),
+                    automation.CreatePropertyCondition(UIA_PropertyIds.UIA_LocalizedControlTypePropertyId, MathType),
+                    automation.CreateOrCondition(
+                        automation.CreatePropertyCondition(UIA_PropertyIds.UIA_IsControlElementPropertyId, true),
+                        automation.CreateNotCondition(automation.CreatePropertyCondition(UIA_PropertyIds.UIA_NamePropertyId, "")))
                 ]),
                 req);
             // FindAll returns descendants in tree order, which is taken as document order.
@@ -467,7 +467,7 @@ internal static partial class ChromiumMath
     /// </summary>
     internal sealed partial class Reader
     {
-        private readonly IUIAutomation _a;
+        private readonly IUIAutomation _automation;
         private readonly IUIAutomationCacheRequest _withChildren;
         private readonly Accessibility.IAccessible? _root;
         private readonly string _rootKey;
@@ -477,11 +477,11 @@ internal static partial class ChromiumMath
 
         private static readonly Dictionary<string, Found> Seen = new();
 
-        public Reader(IUIAutomation a, IUIAutomationElement anyOnThePage)
+        public Reader(IUIAutomation automation, IUIAutomationElement anyOnThePage)
         {
-            _a = a;
-            _withChildren = a.CreateCacheRequest();
-            _withChildren.TreeFilter = a.RawViewCondition;
+            _automation = automation;
+            _withChildren = automation.CreateCacheRequest();
+            _withChildren.TreeFilter = automation.RawViewCondition;
             _withChildren.TreeScope = TreeScope.TreeScope_Element | TreeScope.TreeScope_Children;
             _withChildren.AddProperty(UIA_PropertyIds.UIA_RuntimeIdPropertyId);
             _withChildren.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
@@ -491,7 +491,7 @@ internal static partial class ChromiumMath
             _rootKey = "";
             try
             {
-                IUIAutomationElement? document = TopDocument(a, anyOnThePage);
+                IUIAutomationElement? document = TopDocument(automation, anyOnThePage);
                 if (document == null) return;
 
                 // A window's own element carries its handle after 42 in its runtime id.
@@ -583,7 +583,7 @@ internal static partial class ChromiumMath
                     return (path, startsBlock, endsBlock);
                 }
 
-                IUIAutomationElement? parent = _a.RawViewWalker.GetParentElementBuildCache(at, _withChildren);
+                IUIAutomationElement? parent = _automation.RawViewWalker.GetParentElementBuildCache(at, _withChildren);
                 if (parent == null) return (null, false, false);
 
                 IUIAutomationElementArray? kids = parent.GetCachedChildren();
@@ -679,9 +679,9 @@ internal static partial class ChromiumMath
         /// <summary>
         /// The outermost document above an element, stopping at its window or pane.
         /// </summary>
-        private static IUIAutomationElement? TopDocument(IUIAutomation a, IUIAutomationElement e)
+        private static IUIAutomationElement? TopDocument(IUIAutomation automation, IUIAutomationElement e)
         {
-            IUIAutomationTreeWalker w = a.RawViewWalker;
+            IUIAutomationTreeWalker w = automation.RawViewWalker;
             IUIAutomationElement? top = null;
             IUIAutomationElement? at = e;
             // The last document met wins, so the outermost is kept. Reaching a window or pane ends

@@ -187,20 +187,20 @@ static class GoogleDocs
 
     /// One cached query for the editor area and where the pages are, then the
     /// selection if there is one.
-    public static DocsPage? Describe(Automation.IUIAutomation a, Automation.IUIAutomationElement docsRoot)
+    public static DocsPage? Describe(Automation.IUIAutomation automation, Automation.IUIAutomationElement docsRoot)
     {
         // One cache request serves both searches, so class, bounds and type come back without a
         // call per element.
-        var cr = a.CreateCacheRequest();
-        cr.TreeFilter = a.RawViewCondition;
+        var cr = automation.CreateCacheRequest();
+        cr.TreeFilter = automation.RawViewCondition;
         cr.AddProperty(Automation.UIA_PropertyIds.UIA_ClassNamePropertyId);
         cr.AddProperty(Automation.UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
         cr.AddProperty(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId);
         try
         {
-            var process = docsRoot.CurrentProcessId;
+            var pid = docsRoot.CurrentProcessId;
             var divisions = docsRoot.FindAllBuildCache(Automation.TreeScope.TreeScope_Subtree,
-                a.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_GroupControlTypeId), cr);
+                automation.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_GroupControlTypeId), cr);
             ScreenRect? editor = null;
             var pages = new List<ScreenRect>();
             // The class attribute can hold several names separated by spaces, so each is compared
@@ -219,9 +219,9 @@ static class GoogleDocs
             // With no editor, or an empty one, there is no page to read.
             if (editor is not { } area || area.IsEmpty) return null;
             // Pages are clipped to the editor, and pages scrolled wholly out of view are dropped.
-            return new DocsPage(process, area,
+            return new DocsPage(pid, area,
                 pages.Select(p => p.Intersect(area)).Where(p => !p.IsEmpty).ToList(),
-                BrailleSelection(a, docsRoot, cr));
+                BrailleSelection(automation, docsRoot, cr));
         }
         catch (COMException) { return null; }
     }
@@ -230,19 +230,19 @@ static class GoogleDocs
     /// The selection is taken from the hidden text-event frame, whose edit control exposes the
     /// selected text.
     /// </summary>
-    static string? BrailleSelection(Automation.IUIAutomation a, Automation.IUIAutomationElement docsRoot,
+    static string? BrailleSelection(Automation.IUIAutomation automation, Automation.IUIAutomationElement docsRoot,
         Automation.IUIAutomationCacheRequest cr)
     {
         var captures = docsRoot.FindAllBuildCache(Automation.TreeScope.TreeScope_Subtree,
-            a.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_DocumentControlTypeId), cr);
+            automation.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_DocumentControlTypeId), cr);
         for (int i = 0; i < (captures?.Length ?? 0); i++)
         {
             var node = captures!.GetElement(i);
             // Only documents whose class starts with the text-event frame name are searched.
             if (!(node.CachedClassName ?? "").StartsWith("docs-texteventtarget-iframe", StringComparison.Ordinal)) continue;
-            var document = node.FindFirst(Automation.TreeScope.TreeScope_Subtree,
-                a.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_EditControlTypeId));
-            if (document?.GetCurrentPattern(Automation.UIA_PatternIds.UIA_TextPatternId) as Automation.IUIAutomationTextPattern is not { } text)
+            var edit = node.FindFirst(Automation.TreeScope.TreeScope_Subtree,
+                automation.CreatePropertyCondition(Automation.UIA_PropertyIds.UIA_ControlTypePropertyId, Automation.UIA_ControlTypeIds.UIA_EditControlTypeId));
+            if (edit?.GetCurrentPattern(Automation.UIA_PatternIds.UIA_TextPatternId) as Automation.IUIAutomationTextPattern is not { } text)
                 continue;
             var ranges = text.GetSelection();
             var read = new List<string>();

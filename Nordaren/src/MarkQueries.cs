@@ -34,50 +34,50 @@ internal static class MarkQueries
         return _plan = new Plan(generation, marks);
     }
 
-    public static MarkLayout Layout(IUIAutomation a, int generation, MarkSource marks,
-        int block, IReadOnlyList<string> sentences, int nth) => Layout(a, generation, marks, block, sentences, nth, nth);
+    public static MarkLayout Layout(IUIAutomation automation, int generation, MarkSource marks,
+        int block, IReadOnlyList<string> sentences, int nth) => Layout(automation, generation, marks, block, sentences, nth, nth);
 
-    public static MarkLayout Layout(IUIAutomation a, int generation, MarkSource marks,
+    public static MarkLayout Layout(IUIAutomation automation, int generation, MarkSource marks,
         int block, IReadOnlyList<string> sentences, int first, int last)
     {
-        var o = new MarkLayout();
+        var layout = new MarkLayout();
 
         var plan = PlanFor(generation, marks);
         plan.Blocks ??= MarkLocator.ParagraphBlocks(marks.Text, marks.Sources);
-        if (block < 0 || block >= plan.Blocks.Count) { o.Misses["no block"] = 1; return o; }
+        if (block < 0 || block >= plan.Blocks.Count) { layout.Misses["no block"] = 1; return layout; }
         var runs = plan.Blocks[block].Runs;
 
         if (!plan.Located.TryGetValue(block, out var located) || located.Count != sentences.Count)
             located = plan.Located[block] = MarkLocator.Locate(sentences, runs);
-        if (first < 0 || last >= located.Count || last < first) { o.Misses["no sentence"] = 1; return o; }
+        if (first < 0 || last >= located.Count || last < first) { layout.Misses["no sentence"] = 1; return layout; }
 
         var spots = Enumerable.Range(first, last - first + 1)
             .SelectMany(k => located[k]).ToList();
         foreach (var _ in spots)
         {
-            o.Words.Add(new List<ScreenRect>());
-            o.Whole.Add(new List<ScreenRect>());
+            layout.Words.Add(new List<ScreenRect>());
+            layout.Whole.Add(new List<ScreenRect>());
         }
 
         var srcs = runs.Select(r => r.Handle?.Value as UiaTextSource).ToList();
         var needed = spots.SelectMany(s => s.Pieces.Select(p => p.Run)).ToHashSet();
         // The lowest-numbered run any word needs supplies the window and clipping element for the
         // whole layout.
-        if (needed.Count == 0 || srcs[needed.Min()] is not { } first0)
-        { o.Misses["not found in the text"] = spots.Count; Probe(o, null); return o; }
+        if (needed.Count == 0 || srcs[needed.Min()] is not { } firstSource)
+        { layout.Misses["not found in the text"] = spots.Count; Probe(layout, null); return layout; }
 
-        var win = first0.Window;
-        o.Probes.Window = win;
-        o.Probes.Element = first0.Clip;
+        var win = firstSource.Window;
+        layout.Probes.Window = win;
+        layout.Probes.Element = firstSource.Clip;
         // A window that is hidden or minimised has no screen to put boxes on.
         if (!Native.IsWindowVisible(win) || Native.IsIconic(win) || WindowRect(win) is not { } wr)
-        { o.Misses["window not on screen"] = spots.Count; Probe(o, null); return o; }
-        o.Window = win;
-        o.WindowBounds = wr;
-        var on = new List<ScreenRect> { wr };
-        if (ElementRect(first0.Clip) is { } cr) on.Add(cr);
-        var page = on.Aggregate((x, y) => x.Intersect(y));
-        o.Page = page.IsEmpty ? null : page;
+        { layout.Misses["window not on screen"] = spots.Count; Probe(layout, null); return layout; }
+        layout.Window = win;
+        layout.WindowBounds = wr;
+        var clips = new List<ScreenRect> { wr };
+        if (ElementRect(firstSource.Clip) is { } cr) clips.Add(cr);
+        var page = clips.Aggregate((x, y) => x.Intersect(y));
+        layout.Page = page.IsEmpty ? null : page;
 
         // Every piece of a word must be found, answer with plausible boxes and be in view; otherwise
         // the whole word is dropped and the reason counted.
@@ -93,8 +93,8 @@ internal static class MarkQueries
             {
                 var run = runs[p.Run];
                 if (srcs[p.Run] is not { } src) { miss = "no source"; break; }
-                var text = run.Text.Substring((int)p.Range.Location, (int)p.Range.Length);
-                if (RangeFor(plan, src, run.Base + (int)p.Range.Location, text, o) is not { } range)
+                var text = run.Text.Substring(p.Range.Location, p.Range.Length);
+                if (RangeFor(plan, src, run.Base + p.Range.Location, text, layout) is not { } range)
                 { miss = "text changed"; break; }
                 var got = Rects(range);
                 if (got.Count == 0) { miss = "no answer"; break; }
@@ -107,7 +107,7 @@ internal static class MarkQueries
                 {
                     // The 0.6 is passed to Drawable unchanged; any one box that isn't drawable
                     // drops the word.
-                    if (MarkGeometry.Drawable(r, on, Array.Empty<ScreenRect>(), 0.6) is not { } d)
+                    if (MarkGeometry.Drawable(r, clips, Array.Empty<ScreenRect>(), 0.6) is not { } d)
                     { miss = "out of view"; break; }
                     seen.Add(d);
                     boxes.Add(r);
@@ -117,21 +117,21 @@ internal static class MarkQueries
             // One failing piece empties the whole word, including boxes already kept from earlier
             // pieces, so a word is never half drawn.
             if (miss != null)
-            { seen = new(); boxes = new(); o.Misses[miss] = o.Misses.GetValueOrDefault(miss) + 1; }
-            o.Words[wi] = seen;
-            o.Whole[wi] = boxes;
+            { seen = new(); boxes = new(); layout.Misses[miss] = layout.Misses.GetValueOrDefault(miss) + 1; }
+            layout.Words[wi] = seen;
+            layout.Whole[wi] = boxes;
         }
 
         // Words are grouped into visual lines; each line is checked for being covered by something.
         var late = AnswersLate(win);
         var line = new List<int>();
-        for (int wi = 0; wi < o.Words.Count; wi++)
+        for (int wi = 0; wi < layout.Words.Count; wi++)
         {
-            if (o.Words[wi].Count == 0) continue;
-            var head = o.Words[wi][0];
+            if (layout.Words[wi].Count == 0) continue;
+            var head = layout.Words[wi][0];
             if (line.Count > 0)
             {
-                var prev = o.Words[line[^1]][0];
+                var prev = layout.Words[line[^1]][0];
                 // A word starts a new line when its first box overlaps the previous word's first
                 // box vertically by no more than half the shorter height, e.g. heights 20 and 16
                 // need over 8 pixels of overlap to share a line.
@@ -143,39 +143,39 @@ internal static class MarkQueries
 
         // Assigned rather than added, so this overwrites any count under this reason; words with
         // pieces that failed were counted under their own reasons in the loop.
-        o.Misses["not found in the text"] =
+        layout.Misses["not found in the text"] =
             spots.Count(s => s.Pieces.Count == 0);  // stale answers etc. already counted above
-        o.Lines = MarkGeometry.Lines(o.Words.SelectMany(w => w));
-        if (ranges.Count > 0) o.Probes.Places.Add(ranges[0]);
-        if (ranges.Count > 1) o.Probes.Places.Add(ranges[^1]);
-        o.Signature = Signature(o.Probes);
-        return o;
+        layout.Lines = MarkGeometry.Lines(layout.Words.SelectMany(w => w));
+        if (ranges.Count > 0) layout.Probes.Places.Add(ranges[0]);
+        if (ranges.Count > 1) layout.Probes.Places.Add(ranges[^1]);
+        layout.Signature = Signature(layout.Probes);
+        return layout;
 
         // A word with no range or no visible box counts as standing, so it never triggers the
         // covering check.
         bool Standing(int i) =>
-            firstRange[i] is not { } r || o.Words[i].Count == 0 || OnTop(a, r, o.Words[i][0], late);
+            firstRange[i] is not { } r || layout.Words[i].Count == 0 || OnTop(automation, r, layout.Words[i][0], late);
 
         void Flush()
         {
             if (line.Count == 0) return;
-            int wi = line[0], p = line[^1];
+            int wi = line[0], lastWord = line[^1];
             // A line whose first and last words stand needs no more questions.
-            if (!Standing(wi) || p != wi && !Standing(p))
+            if (!Standing(wi) || lastWord != wi && !Standing(lastWord))
                 foreach (int i in line.Where(k => !Standing(k)).ToList())
                 {
-                    o.Words[i] = new();
-                    o.Misses["under something"] = o.Misses.GetValueOrDefault("under something") + 1;
+                    layout.Words[i] = new();
+                    layout.Misses["under something"] = layout.Misses.GetValueOrDefault("under something") + 1;
                 }
             line.Clear();
         }
     }
 
     /// <summary>What the page is doing when it is asked.</summary>
-    private static void Probe(MarkLayout o, IUIAutomationTextRange place)
+    private static void Probe(MarkLayout layout, IUIAutomationTextRange place)
     {
-        if (place != null) o.Probes.Places.Add(place);
-        o.Signature = Signature(o.Probes);
+        if (place != null) layout.Probes.Places.Add(place);
+        layout.Signature = Signature(layout.Probes);
     }
 
     /// <summary>One word's range, starting from wherever the previous one was: adjacent words sit a couple
@@ -196,10 +196,10 @@ internal static class MarkQueries
             }
             // Characters between the cursor's end and this word; zero when words touch, and the
             // start is then left in place.
-            var keep = offset - c.At;
+            var skip = offset - c.At;
             var r = c.R.Clone();
-            if (keep > 0) r.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start,
-                TextUnit.TextUnit_Character, keep);
+            if (skip > 0) r.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start,
+                TextUnit.TextUnit_Character, skip);
             // Collapsing onto the start before extending makes the range exactly expected.Length
             // characters.
             r.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, r,
@@ -211,12 +211,12 @@ internal static class MarkQueries
             if (r.GetText(expected.Length + 8) != expected)
             {
                 // Not at the expected offset: look onward, bounded.
-                var f = c.R.Clone();
+                var onward = c.R.Clone();
                 // The search window reaches 160 characters past where the word should end, e.g.
-                // keep 3 and a 5-letter word allow 168 characters.
-                f.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End,
-                    TextUnit.TextUnit_Character, keep + expected.Length + 160);
-                r = f.FindText(expected, 0, 0);
+                // skip 3 and a 5-letter word allow 168 characters.
+                onward.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End,
+                    TextUnit.TextUnit_Character, skip + expected.Length + 160);
+                r = onward.FindText(expected, 0, 0);
                 if (r is null || r.GetText(expected.Length + 8) != expected) return null;
                 counts.Searched++;
             }
@@ -255,7 +255,7 @@ internal static class MarkQueries
     /// <summary>Whether the word is what is drawn at its own middle, rather than something covering it.
     /// For a window that answers late, the question is asked twice, 12ms apart, and a third time when
     /// the two disagree.</summary>
-    private static bool OnTop(IUIAutomation a, IUIAutomationTextRange word, ScreenRect box, bool answersLate)
+    private static bool OnTop(IUIAutomation automation, IUIAutomationTextRange word, ScreenRect box, bool answersLate)
     {
         IUIAutomationElement own;
         try { own = word.GetEnclosingElement(); }
@@ -266,8 +266,8 @@ internal static class MarkQueries
         {
             try
             {
-                return a.ElementFromPoint(new tagPOINT { x = (int)Math.Round(box.MidX), y = (int)Math.Round(box.MidY) }) is { } hit
-                    ? Related(a, hit, own) : null;
+                return automation.ElementFromPoint(new tagPOINT { x = (int)Math.Round(box.MidX), y = (int)Math.Round(box.MidY) }) is { } hit
+                    ? Related(automation, hit, own) : null;
             }
             catch (Exception e) when (e is COMException or TimeoutException or InvalidOperationException) { return null; }
         }
@@ -284,18 +284,18 @@ internal static class MarkQueries
 
     /// <summary>Whether <c>hit</c> relates to what the word's own range says encloses it: the same
     /// element, one of its ancestors, or a descendant of it.</summary>
-    private static bool Related(IUIAutomation a, IUIAutomationElement hit, IUIAutomationElement own)
+    private static bool Related(IUIAutomation automation, IUIAutomationElement hit, IUIAutomationElement own)
     {
         // CompareElements returns nonzero for the same element.
-        if (a.CompareElements(hit, own) != 0) return true;
-        var w = a.RawViewWalker;
+        if (automation.CompareElements(hit, own) != 0) return true;
+        var w = automation.RawViewWalker;
         var at = hit;
         // Up to 8 parents of the hit are checked, so a hit on something inside the word's element
         // still counts.
         for (int i = 0; i < 8; i++)
         {
             if ((at = w.GetParentElement(at)) is null) break;
-            if (a.CompareElements(at, own) != 0) return true;         // the word, hit through its drawing
+            if (automation.CompareElements(at, own) != 0) return true;         // the word, hit through its drawing
         }
         at = own;
         // Up to 12 parents of the word's element are checked, so a hit on a container of the word
@@ -303,7 +303,7 @@ internal static class MarkQueries
         for (int i = 0; i < 12; i++)
         {
             if ((at = w.GetParentElement(at)) is null) break;
-            if (a.CompareElements(at, hit) != 0) return true;         // something enclosing the word
+            if (automation.CompareElements(at, hit) != 0) return true;         // something enclosing the word
         }
         return false;
     }

@@ -19,16 +19,16 @@ static class EdgePdf
     /// Returns null unless the focused element belongs to the given process and sits within three
     /// steps of a PDF document whose viewport crops it and shows at least one page.
     /// </summary>
-    public static PdfView? InFront(IUIAutomation a, int foregroundPid)
+    public static PdfView? InFront(IUIAutomation automation, int foregroundPid)
     {
         try
         {
-            var element = a.GetFocusedElement();
+            var element = automation.GetFocusedElement();
             if (element == null || element.CurrentProcessId != foregroundPid) return null;
 
             // Edge's focused element is rarely the Document itself. Walk up a
             // short way; anything further has stopped being this document.
-            IUIAutomationTreeWalker walk = a.RawViewWalker;
+            IUIAutomationTreeWalker walk = automation.RawViewWalker;
             IUIAutomationElement? document = null;
             IUIAutomationElement? at = element;
             for (int step = 0; step < 3 && at != null && document == null; step++)
@@ -60,10 +60,10 @@ static class EdgePdf
 
             // Every group in this PDF is a page: one cheap search, no tree
             // walking at all
-            var cache = a.CreateCacheRequest();
+            var cache = automation.CreateCacheRequest();
             cache.AddProperty(UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
             var groups = document.FindAllBuildCache(TreeScope.TreeScope_Children,
-                a.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_GroupControlTypeId), cache);
+                automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_GroupControlTypeId), cache);
             var pages = new List<(IUIAutomationElement, ScreenRect)>();
             // FindAllBuildCache can return null, which counts as no pages.
             for (int i = 0; i < (groups?.Length ?? 0); i++)
@@ -92,11 +92,11 @@ static class EdgePdf
     /// Pages with no runs are dropped before joining, so no empty blocks appear between the blank
     /// lines that separate pages.
     /// </summary>
-    public static string? VisibleText(IUIAutomation a, PdfView view)
+    public static string? VisibleText(IUIAutomation automation, PdfView view)
     {
         try
         {
-            var joined = view.Pages.Select(p => Uia.PdfRuns(a, p.Page)).Where(r => r.Count > 0)
+            var joined = view.Pages.Select(p => Uia.PdfRuns(automation, p.Page)).Where(r => r.Count > 0)
                 .Select(r => Uia.JoinPdfRuns(r, 0, out _));
             string text = string.Join("\n\n", joined);
             return text.Length == 0 ? null : text;

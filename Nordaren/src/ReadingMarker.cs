@@ -363,10 +363,10 @@ internal sealed class ReadingMarker : IDisposable
             Draw();
         }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
 
-        (MarkLayout Layout, double Ms) Work(IUIAutomation a)
+        (MarkLayout Layout, double Ms) Work(IUIAutomation automation)
         {
             var sw = Stopwatch.StartNew();
-            return (MarkQueries.Layout(a, s.Generation, s.Marks, s.Block, texts, s.GroupFirst - s.First, s.GroupLast - s.First), sw.Elapsed.TotalMilliseconds);
+            return (MarkQueries.Layout(automation, s.Generation, s.Marks, s.Block, texts, s.GroupFirst - s.First, s.GroupLast - s.First), sw.Elapsed.TotalMilliseconds);
         }
     }
 

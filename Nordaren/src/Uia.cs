@@ -36,34 +36,34 @@ internal static class Uia
     sealed record Highlight(IUIAutomationElement Provider, IUIAutomationTextPattern Pattern,
         List<(IUIAutomationTextRange Range, string Text)> Ranges);
 
-    public static TextFound Find(IUIAutomation a, Native.POINT pointer, int foregroundPid, int ownPid)
+    public static TextFound Find(IUIAutomation automation, Native.POINT pointer, int foregroundPid, int ownPid)
     {
         var phases = new List<string>();
-        return Look(a, pointer, foregroundPid, ownPid, phases) with { Phases = string.Join(", ", phases) };
+        return Look(automation, pointer, foregroundPid, ownPid, phases) with { Phases = string.Join(", ", phases) };
     }
 
-    static TextFound Look(IUIAutomation a, Native.POINT pointer, int foregroundPid, int ownPid, List<string> phases)
+    static TextFound Look(IUIAutomation automation, Native.POINT pointer, int foregroundPid, int ownPid, List<string> phases)
     {
         var clock = Stopwatch.StartNew();
         void Took(string step) { phases.Add($"{step} {clock.ElapsedMilliseconds} ms"); clock.Restart(); }
         var at = new tagPOINT { x = pointer.X, y = pointer.Y };
-        var focused = a.GetFocusedElement();
-        var under = a.ElementFromPoint(at);
+        var focused = automation.GetFocusedElement();
+        var under = automation.ElementFromPoint(at);
         var pid = under.CurrentProcessId;
         var app = AppName(pid);
         var pointerReadable = pid != ownPid && !IsExcluded(app);
-        var found = new TextFound { AppName = AppName(foregroundPid), Pdf = EdgePdf.Enabled ? EdgePdf.InFront(a, foregroundPid) : null };
+        var found = new TextFound { AppName = AppName(foregroundPid), Pdf = EdgePdf.Enabled ? EdgePdf.InFront(automation, foregroundPid) : null };
         Took("elements");
 
         // Nordaren's own windows and the apps never read give no highlight.
         var seen = new SelectionObservation { ForegroundPid = foregroundPid };
         var observed = focused is not null && foregroundPid != ownPid && !IsExcluded(found.AppName);
         Highlight? highlight = null;
-        if (observed) (seen, highlight) = Observe(a, focused!, seen, at);
+        if (observed) (seen, highlight) = Observe(automation, focused!, seen, at);
         // Google Docs draws its pages, so they are read on the screen; its highlight is the copy it
         // keeps for braille.
-        if (((pointerReadable ? GoogleDocs.DocumentOf(a, under) : null) ?? (observed ? GoogleDocs.DocumentOf(a, focused!) : null)) is { } page
-            && GoogleDocs.Describe(a, page) is { } docs)
+        if (((pointerReadable ? GoogleDocs.DocumentOf(automation, under) : null) ?? (observed ? GoogleDocs.DocumentOf(automation, focused!) : null)) is { } page
+            && GoogleDocs.Describe(automation, page) is { } docs)
         {
             if (docs.BrailleSelection is { Length: > 0 } braille)
                 seen = seen with { SelectedText = braille, HasSelection = true, IsSingleLineField = false };
@@ -75,12 +75,12 @@ internal static class Uia
         {
             found = found with { How = "highlight", Selection = selection };
             if (selection.Text is not { } said || highlight is null) return found;
-            var window = WindowOf(a, highlight.Provider);
+            var window = WindowOf(automation, highlight.Provider);
             // Formulas in a web page are said as words, where the page tells them through IAccessible2.
             if (WebAccessibilityWake.ClassOf(window) == "Chrome_WidgetWin_1"
-                && new ChromiumMath.Reader(a, highlight.Provider) is { Ready: true } pageReader)
+                && new ChromiumMath.Reader(automation, highlight.Provider) is { Ready: true } pageReader)
             {
-                var formulas = ChromiumMath.All(a, highlight.Provider);
+                var formulas = ChromiumMath.All(automation, highlight.Provider);
                 var first = ChromiumMath.FirstAtOrAfter(highlight.Pattern, formulas, highlight.Ranges[0].Range);
                 var after = ChromiumMath.FirstAtOrAfter(highlight.Pattern, formulas, EndOf(highlight.Ranges[^1].Range));
                 said = Saying(said, pageReader, formulas.Take(after).Skip(first));
@@ -100,14 +100,14 @@ internal static class Uia
         if (!pointerReadable) return found with { How = "excluded app" };
         var top = Native.RootOf(Native.WindowFromPoint(pointer));
         if (found.Pdf is { } pdf && pdf.Pages.FirstOrDefault(p => p.Rect.Contains(new ScreenPoint(at.x, at.y))).Page is { } pdfPage)
-            return PdfAt(a, found, pdf, pdfPage, under, top);
+            return PdfAt(automation, found, pdf, pdfPage, under, top);
         // In a web page, a formula, or a picture drawing one, is read from the formula's start.
         var chromium = WebAccessibilityWake.ClassOf(top) == "Chrome_WidgetWin_1";
-        var math = chromium ? ChromiumMath.DrawnOrAround(a, under) : null;
+        var math = chromium ? ChromiumMath.DrawnOrAround(automation, under) : null;
         if (math is null && under.CurrentControlType == UIA_ControlTypeIds.UIA_ImageControlTypeId)
             return found with { How = "pointer on a picture" };
-        if (TextPatternOf(a, math ?? under) is not var (provider, pattern))
-            return ChatAt(a, under, at) is { } chat ? found with { How = "chat", PointerText = chat } : found with { How = "no text interface" };
+        if (TextPatternOf(automation, math ?? under) is not var (provider, pattern))
+            return ChatAt(automation, under, at) is { } chat ? found with { How = "chat", PointerText = chat } : found with { How = "no text interface" };
         IUIAutomationTextRange? point;
         try { point = math is null ? pattern.RangeFromPoint(at) : pattern.RangeFromChild(math); }
         catch (COMException) { point = null; }
@@ -128,9 +128,9 @@ internal static class Uia
         if (string.IsNullOrWhiteSpace(own)) return found with { How = "pointer not on text" };
         Took("text");
         var spoken = own;
-        if (chromium && paragraph.GetEnclosingElement() is { } block && new ChromiumMath.Reader(a, block) is { Ready: true } reader)
+        if (chromium && paragraph.GetEnclosingElement() is { } block && new ChromiumMath.Reader(automation, block) is { Ready: true } reader)
         {
-            spoken = Saying(own, reader, ChromiumMath.From(a, reader, block).Select(f => f.Element));
+            spoken = Saying(own, reader, ChromiumMath.From(automation, reader, block).Select(f => f.Element));
             phases.Add($"math {reader.ElapsedMs} ms");
         }
         return found with
@@ -142,7 +142,7 @@ internal static class Uia
     }
 
     /// <summary>What the focused control tells of its highlight, handed to the selection rule as it is.</summary>
-    static (SelectionObservation, Highlight?) Observe(IUIAutomation a, IUIAutomationElement focused, SelectionObservation seen, tagPOINT at)
+    static (SelectionObservation, Highlight?) Observe(IUIAutomation automation, IUIAutomationElement focused, SelectionObservation seen, tagPOINT at)
     {
         var box = focused.CurrentBoundingRectangle;
         seen = seen with
@@ -153,7 +153,7 @@ internal static class Uia
             IsSingleLineField = focused.CurrentControlType == UIA_ControlTypeIds.UIA_EditControlTypeId,
             PointerOverFocused = at.x >= box.left && at.x < box.right && at.y >= box.top && at.y < box.bottom,
         };
-        if (TextPatternOf(a, focused) is not var (provider, pattern)) return (seen, null);
+        if (TextPatternOf(automation, focused) is not var (provider, pattern)) return (seen, null);
         var selected = pattern.GetSelection();
         var ranges = new List<(IUIAutomationTextRange Range, string Text)>();
         bool any = false, unreadable = false;
@@ -180,9 +180,9 @@ internal static class Uia
 
     /// <summary>The nearest element, this one or above it, that shares its text, and that text. A
     /// window ends the search, and so do 12 steps, so a tree with no text costs little.</summary>
-    static (IUIAutomationElement, IUIAutomationTextPattern)? TextPatternOf(IUIAutomation a, IUIAutomationElement? e)
+    static (IUIAutomationElement, IUIAutomationTextPattern)? TextPatternOf(IUIAutomation automation, IUIAutomationElement? e)
     {
-        for (int up = 0; up < 12 && e is not null; up++, e = a.RawViewWalker.GetParentElement(e))
+        for (int up = 0; up < 12 && e is not null; up++, e = automation.RawViewWalker.GetParentElement(e))
         {
             if (e.GetCurrentPattern(UIA_PatternIds.UIA_TextPatternId) is IUIAutomationTextPattern text) return (e, text);
             if (e.CurrentControlType == UIA_ControlTypeIds.UIA_WindowControlTypeId) break;
@@ -208,7 +208,7 @@ internal static class Uia
     /// The messages of a chat from the one the pointer is on, as the core's transcript rule picks it: a
     /// list whose items share no text but their names. Null when the pointer is in no list.
     /// </summary>
-    static string? ChatAt(IUIAutomation a, IUIAutomationElement under, tagPOINT at)
+    static string? ChatAt(IUIAutomation automation, IUIAutomationElement under, tagPOINT at)
     {
         // The pointer's item is the list item nearest the list. At most 8 steps up, so a pointer in no
         // list costs little.
@@ -218,14 +218,14 @@ internal static class Uia
             var type = e.CurrentControlType;
             if (type == UIA_ControlTypeIds.UIA_ListControlTypeId) { list = e; continue; }
             if (type == UIA_ControlTypeIds.UIA_ListItemControlTypeId) item = e;
-            e = a.RawViewWalker.GetParentElement(e);
+            e = automation.RawViewWalker.GetParentElement(e);
         }
         if (list is null) return null;
-        var cache = a.CreateCacheRequest();
+        var cache = automation.CreateCacheRequest();
         cache.AddProperty(UIA_PropertyIds.UIA_ControlTypePropertyId);
         cache.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
         cache.AddProperty(UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
-        var items = list.FindAllBuildCache(TreeScope.TreeScope_Children, a.ControlViewCondition, cache);
+        var items = list.FindAllBuildCache(TreeScope.TreeScope_Children, automation.ControlViewCondition, cache);
         var names = new List<string>();
         var isMessage = new List<bool>();
         var frames = new List<ScreenRect?>();
@@ -238,7 +238,7 @@ internal static class Uia
             isMessage.Add(child.CachedControlType == UIA_ControlTypeIds.UIA_ListItemControlTypeId && names[^1].Length > 0);
             // An item that a long list hasn't laid out yet has no place on the screen.
             frames.Add(r.right > r.left && r.bottom > r.top ? ScreenRect.FromEdges(r.left, r.top, r.right, r.bottom) : null);
-            if (item is not null && a.CompareElements(child, item) != 0) pointed = i;
+            if (item is not null && automation.CompareElements(child, item) != 0) pointed = i;
         }
         return ChatTranscript.StartItem(isMessage, frames, pointed, new ScreenPoint(at.x, at.y)) is { } start
             ? string.Join("\n", Enumerable.Range(start, names.Count - start).Where(i => isMessage[i]).Select(i => names[i]))
@@ -249,10 +249,10 @@ internal static class Uia
     /// A PDF page in Edge, from the sentence the pointer is on. Edge gives each line of a page as a
     /// text element of its own, so the lines are joined back into paragraphs.
     /// </summary>
-    static TextFound PdfAt(IUIAutomation a, TextFound found, PdfView pdf, IUIAutomationElement page, IUIAutomationElement under, nint top)
+    static TextFound PdfAt(IUIAutomation automation, TextFound found, PdfView pdf, IUIAutomationElement page, IUIAutomationElement under, nint top)
     {
-        var runs = Runs(a, page);
-        var pointed = runs.FindIndex(r => a.CompareElements(r, under) != 0);
+        var runs = Runs(automation, page);
+        var pointed = runs.FindIndex(r => automation.CompareElements(r, under) != 0);
         if (pointed < 0) return found with { How = "pointer not on text" };
         var lines = runs.Select(r => r.CachedName).ToList();
         var text = JoinPdfRuns(lines, pointed, out var start);
@@ -273,14 +273,14 @@ internal static class Uia
     }
 
     /// <summary>A PDF page's text runs in reading order, as Edge gives them: a text element for each line.</summary>
-    public static List<string> PdfRuns(IUIAutomation a, IUIAutomationElement page) => Runs(a, page).Select(r => r.CachedName).ToList();
+    public static List<string> PdfRuns(IUIAutomation automation, IUIAutomationElement page) => Runs(automation, page).Select(r => r.CachedName).ToList();
 
-    static List<IUIAutomationElement> Runs(IUIAutomation a, IUIAutomationElement page)
+    static List<IUIAutomationElement> Runs(IUIAutomation automation, IUIAutomationElement page)
     {
-        var cache = a.CreateCacheRequest();
+        var cache = automation.CreateCacheRequest();
         cache.AddProperty(UIA_PropertyIds.UIA_NamePropertyId);
         var texts = page.FindAllBuildCache(TreeScope.TreeScope_Descendants,
-            a.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_TextControlTypeId), cache);
+            automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, UIA_ControlTypeIds.UIA_TextControlTypeId), cache);
         var runs = new List<IUIAutomationElement>();
         // Blank runs hold no words.
         for (int i = 0; i < (texts?.Length ?? 0); i++)
@@ -314,9 +314,9 @@ internal static class Uia
     /// Whether the person is typing: the focus, in the app in front, is a text field or an editor that
     /// takes typing. The hold key then types instead of reading.
     /// </summary>
-    public static bool ShouldType(IUIAutomation a, int foregroundPid)
+    public static bool ShouldType(IUIAutomation automation, int foregroundPid)
     {
-        var focused = a.GetFocusedElement();
+        var focused = automation.GetFocusedElement();
         if (focused is null || focused.CurrentProcessId != foregroundPid) return false;
         var type = focused.CurrentControlType;
         // A document takes typing only where its value can be written, so a web page being read doesn't.
@@ -337,9 +337,9 @@ internal static class Uia
     }
 
     /// <summary>The top-level window an element is in: the first window handle up its ancestry.</summary>
-    static nint WindowOf(IUIAutomation a, IUIAutomationElement? e)
+    static nint WindowOf(IUIAutomation automation, IUIAutomationElement? e)
     {
-        while (e is not null && e.CurrentNativeWindowHandle == 0) e = a.RawViewWalker.GetParentElement(e);
+        while (e is not null && e.CurrentNativeWindowHandle == 0) e = automation.RawViewWalker.GetParentElement(e);
         return e is null ? 0 : Native.RootOf(e.CurrentNativeWindowHandle);
     }
 }
