@@ -68,17 +68,17 @@ public partial class App
             })
         { IsBackground = true, Name = "Nordaren show" }.Start();
 
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            Log.Error("ui", ex.Exception);
+            Log.Error("ui", args.Exception);
             // Marking UI exceptions handled keeps the tray app running after a logged error
             // instead of closing it.
-            ex.Handled = true;
+            args.Handled = true;
         };
         // Errors off the UI thread cannot be handled here, only logged before the process ends.
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
-            if (ex.ExceptionObject is Exception error)
+            if (args.ExceptionObject is Exception error)
             {
                 Log.Error("fatal", error);
             }
@@ -606,12 +606,12 @@ public partial class App
     IReadOnlyList<(string Label, Action Action)> TrialLinks() =>
     [
         ("Get Plus · $9.99 a month", () => OpenLink("https://buy.stripe.com/EXAMPLE_PAYMENT_LINK")),
-        ($"Add {Plans.ExtraPacks[0].Item1} hour · {Plans.ExtraPacks[0].Item2}", () =>
+        ($"Add {Plans.ExtraPacks[0].Hours} hour · {Plans.ExtraPacks[0].Price}", () =>
         {
             if (_app is not null)
             {
                 // Always the first pack; the label above is built from the same entry.
-                _ = _app.OpenPackAsync(Plans.ExtraPacks[0].Item1);
+                _ = _app.OpenPackAsync(Plans.ExtraPacks[0].Hours);
             }
         })
     ];

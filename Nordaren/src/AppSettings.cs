@@ -44,7 +44,7 @@ sealed class AppSettings {
 		// checked.
 		bool ok = ReadingKeys.WindowsRefusal(HoldKeyModifiers) is null;
 		return ok && (c switch {
-			HoldKeyChoice.F6 => ReadingKeys.Refusal(117, HoldKeyModifiers, false) is null,
+			HoldKeyChoice.F6 => ReadingKeys.Refusal(ReadingKeys.F6, HoldKeyModifiers, false) is null,
 			HoldKeyChoice.Custom => HoldKeyCode is int k && ReadingKeys.Refusal(k, HoldKeyModifiers, false) is null,
 			_ => ReadingKeys.Refusal(192, HoldKeyModifiers, true) is null
 		});

@@ -62,9 +62,8 @@ public partial class DashboardWindow : Window
         // handlers.
         if (target.HasValue)
         {
-            Page content = target.GetValueOrDefault();
-            ShowPage(content);
-            ((RoutedEventArgs)e).Handled = true;
+            ShowPage(target.GetValueOrDefault());
+            e.Handled = true;
         }
     }
 
@@ -72,13 +71,13 @@ public partial class DashboardWindow : Window
     internal static Visibility VisibleWhenChecked(RadioButton radio)
     {
         // An indeterminate (null) check state counts as unchecked and collapses.
-        return !((ToggleButton)radio).IsChecked.GetValueOrDefault() ? Visibility.Collapsed : Visibility.Visible;
+        return !radio.IsChecked.GetValueOrDefault() ? Visibility.Collapsed : Visibility.Visible;
     }
 
     /// <summary>Selects the choice whose value matches <paramref name="label"/>, or the first choice when none does.</summary>
     internal static void SelectChoice(ComboBox box, string label)
     {
-        ((Selector)box).SelectedItem = System.Linq.Enumerable.FirstOrDefault(box.Items.Cast<Choice<string>>(), (Choice<string> c) => c.Value == label) ?? box.Items[0];
+        box.SelectedItem = System.Linq.Enumerable.FirstOrDefault(box.Items.Cast<Choice<string>>(), (Choice<string> c) => c.Value == label) ?? box.Items[0];
     }
 
     /// <summary>The selected choice's value, or null when nothing is selected.</summary>
@@ -86,7 +85,7 @@ public partial class DashboardWindow : Window
     {
         // Returns null both when nothing is selected and when "None" is selected, since its value
         // is null.
-        return (((Selector)box).SelectedItem as Choice<string>)?.Value;
+        return (box.SelectedItem as Choice<string>)?.Value;
     }
 
     /// <summary>

@@ -189,13 +189,13 @@ public partial class DashboardWindow : Window
             if (days == 7)
             {
                 ChartLabels.ColumnDefinitions.Add(new ColumnDefinition());
-                var label2 = new TextBlock
+                var dayLabel = new TextBlock
                 {
                     Text = isToday ? "Today" : day.ToString("ddd", System.Globalization.CultureInfo.CurrentCulture),
                     FontSize = 11.5, Foreground = (Brush)FindResource("OnInk3"), HorizontalAlignment = HorizontalAlignment.Center
                 };
-                Grid.SetColumn(label2, i);
-                ChartLabels.Children.Add(label2);
+                Grid.SetColumn(dayLabel, i);
+                ChartLabels.Children.Add(dayLabel);
             }
         }
 

@@ -80,9 +80,9 @@ public partial class DashboardWindow
                 // The meter shows the fraction left, so a FractionUsed of 0.25 draws three
                 // quarters of the 120-wide bar.
                 bar.Children.Add(Meter(1 - p.FractionUsed, "Coral", 120, 4));
-                var gauge = Text(Core.PremiumTime.Text(p.IncludedMinutesLeft));
-                gauge.Margin = new Thickness(10, 0, 0, 0);
-                bar.Children.Add(gauge);
+                var timeLeft = Text(Core.PremiumTime.Text(p.IncludedMinutesLeft));
+                timeLeft.Margin = new Thickness(10, 0, 0, 0);
+                bar.Children.Add(timeLeft);
                 remaining.Children.Add(Docked(bar, Dock.Right));
                 remaining.Children.Add(new System.Windows.Controls.TextBlock
                 {
@@ -134,8 +134,8 @@ public partial class DashboardWindow
                 // 4,500,000 characters at 15,000 characters a minute gives 4,500,000 / 900,000 = 5
                 // hours; Math.Max keeps a zero rate from dividing by zero, and 5 is shown when no
                 // premium data has loaded yet.
-                var included = License.Premium is { } p2
-                    ? p2.LimitChars / Math.Max(p2.CharsPerMinute * 60, 1)
+                var included = License.Premium is { } time
+                    ? time.LimitChars / Math.Max(time.CharsPerMinute * 60, 1)
                     : 5;
                 group.Children.Add(Text(
                     $"Extra hours never expire. They're used after your {included} included hours run out.",
@@ -143,9 +143,9 @@ public partial class DashboardWindow
             }
             // A non-null PremiumStatus is shown as a warning with its own text, for example when
             // premium reading is paused.
-            if (_app.PremiumStatus is { } paused)
+            if (_app.PremiumStatus is { } status)
             {
-                var warning = Text("⚠ " + paused, 13, brush: "CoralText");
+                var warning = Text("⚠ " + status, 13, brush: "CoralText");
                 warning.Margin = new Thickness(0, 8, 0, 0);
                 group.Children.Add(warning);
             }
@@ -423,7 +423,7 @@ public partial class DashboardWindow
                 Style = (Style)FindResource("RowRule"),
                 Margin = new Thickness(0, 10, 0, 10),
             });
-            group.Children.Add(PlanRow("Plus", 5,
+            group.Children.Add(PlanRow("Plus", Plans.PremiumHours,
                 ("$9.99 a month", "https://buy.stripe.com/PLUS_MONTHLY_LINK_PLACEHOLDER"),
                 ("$79 a year", "https://buy.stripe.com/PLUS_YEARLY_LINK_PLACEHOLDER"),
                 4, null));
@@ -432,7 +432,7 @@ public partial class DashboardWindow
                 Style = (Style)FindResource("RowRule"),
                 Margin = new Thickness(0, 10, 0, 10),
             });
-            group.Children.Add(PlanRow("Max", 15,
+            group.Children.Add(PlanRow("Max", Plans.MaxHours,
                 ("$24.99 a month", "https://buy.stripe.com/MAX_MONTHLY_LINK_PLACEHOLDER"),
                 ("$249 a year", "https://buy.stripe.com/MAX_YEARLY_LINK_PLACEHOLDER"),
                 2, "3× the premium time for 2.5× the price. Best for daily listeners."));
@@ -460,8 +460,7 @@ public partial class DashboardWindow
                     // Disabled to block repeat sends; the button is not re-enabled here because
                     // RefreshSubscription replaces it with a new one.
                     send.IsEnabled = false;
-                    var answer = await License.RecoverAsync(email.Text);
-                    _recoverMessage = answer;
+                    _recoverMessage = await License.RecoverAsync(email.Text);
                     // Rebuilds the section so the answer stored in _recoverMessage is shown under
                     // the email box.
                     RefreshSubscription();

@@ -177,7 +177,7 @@ public partial class DashboardWindow : Window
     /// form is for a hint that is mostly the key itself.
     InlineUIContainer Keycap(string key, bool onInk = false, bool large = false)
     {
-        var word = new Border
+        var cap = new Border
         {
             Style = (Style)FindResource(large ? "KeycapLarge" : "KeycapSmall"),
             Child = new TextBlock { Text = key, Style = (Style)FindResource(large ? "KeycapTextLarge" : "KeycapText") }
@@ -186,15 +186,15 @@ public partial class DashboardWindow : Window
         {
             // Translucent white fill and edge, so the keycap reads against a dark background
             // without its own colour.
-            word.Background = new SolidColorBrush(Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
-            word.BorderBrush = new SolidColorBrush(Color.FromArgb(0x2E, 0xFF, 0xFF, 0xFF));
-            ((TextBlock)word.Child).Foreground = (Brush)FindResource("OnInkD");
+            cap.Background = new SolidColorBrush(Color.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
+            cap.BorderBrush = new SolidColorBrush(Color.FromArgb(0x2E, 0xFF, 0xFF, 0xFF));
+            ((TextBlock)cap.Child).Foreground = (Brush)FindResource("OnInkD");
         }
         // Screen readers would otherwise read only the bare key name in the middle of the
         // sentence.
-        AutomationProperties.SetName(word, "key " + key);
+        AutomationProperties.SetName(cap, "key " + key);
         // Centred on the baseline so the bordered key sits level with the words around it.
-        return new InlineUIContainer(word) { BaselineAlignment = BaselineAlignment.Center };
+        return new InlineUIContainer(cap) { BaselineAlignment = BaselineAlignment.Center };
     }
 
     /// Fills the reading queue page: a count on the nav button, and one row per saved

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 namespace Nordaren;
 
-/// <summary>The settings window: the daily controls (pick a voice, preview it, what's read), and is it working.</summary>
+/// <summary>The Voices, Settings and Pronunciation pages: the daily controls (pick a voice, preview it, what's read).</summary>
 public partial class DashboardWindow : Window
 {
     private void SetVoice(string id, bool premiumOff = false)
@@ -325,7 +325,7 @@ public partial class DashboardWindow : Window
         }
         // At most 14 apps are offered; the separator appears only when there is at least one.
         var actions = offers.Take(14)
-            .Select(o => ((string)o.Label, (Action)(() => AddAppVoice(o.Label, o.Id)))).ToList();
+            .Select(o => (o.Label, (Action)(() => AddAppVoice(o.Label, o.Id)))).ToList();
         if (actions.Count > 0) actions.Add(("-", () => { }));
         actions.Add(("Choose an app…", ChooseAppForVoice));
         ShowMenu(AddAppButton, actions);

@@ -35,10 +35,10 @@ public partial class DashboardWindow : Window
             var panel = new DockPanel();
             // Five minutes or fewer switches the icon and the gauge fill to Coral, the same
             // threshold the fill uses below.
-            var wait = PillText("\uE916", minutes <= 5 ? "Coral" : "OnInk2");
-            wait.FontFamily = (FontFamily)FindResource("IconFont");
-            wait.Margin = new Thickness(0, 0, 8, 0);
-            panel.Children.Add(Docked(wait, Dock.Left));
+            var icon = PillText("\uE916", minutes <= 5 ? "Coral" : "OnInk2");
+            icon.FontFamily = (FontFamily)FindResource("IconFont");
+            icon.Margin = new Thickness(0, 0, 8, 0);
+            panel.Children.Add(Docked(icon, Dock.Left));
             // Zero minutes picks the used-up wording by whether hours were ever bought; any bought
             // extra minutes switch the count to PremiumTime.Text, otherwise it stays a plain
             // free-minute count.
@@ -205,9 +205,9 @@ public partial class DashboardWindow : Window
         int included = License.PremiumUsedUp ? 0 : p?.IncludedMinutesLeft ?? 30;
         bool low = minutes <= 5;
         string voice = PremiumName;
-        // The cheapest label shown in the text is the second item of the first entry in
+        // The cheapest label shown in the text is the price of the first entry in
         // Plans.ExtraPacks, so that list must not be empty.
-        string buy = Plans.ExtraPacks[0].Item2;
+        string buy = Plans.ExtraPacks[0].Price;
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(Caps(extraMinutes > 0 || License.EverBoughtHours
@@ -299,11 +299,11 @@ public partial class DashboardWindow : Window
             // Disabled while a start is in flight; StartTrial also returns early, which guards
             // against a second click.
             trial.IsEnabled = !_startingTrial;
-            var troubleNote = Text("No card, no sign-up. While it's on, the text being read is sent to make the voice; nothing is stored.",
+            var trialNote = Text("No card, no sign-up. While it's on, the text being read is sent to make the voice; nothing is stored.",
                 12, brush: "TextSecondary");
-            troubleNote.MaxWidth = 330; // wraps
-            troubleNote.VerticalAlignment = VerticalAlignment.Center;
-            var trialRow = Row(trial, troubleNote);
+            trialNote.MaxWidth = 330; // wraps
+            trialNote.VerticalAlignment = VerticalAlignment.Center;
+            var trialRow = Row(trial, trialNote);
             trialRow.Margin = new Thickness(0, 14, 0, 0);
             text.Children.Add(trialRow);
             // A trial error is shown under the trial row until the next attempt clears it.

@@ -59,7 +59,7 @@ internal static class Feedback
     static HttpClient Http => Net.Http;
 
     /// <summary>What would be sent with a report.</summary>
-    public static Dictionary<string, string?> ReportBody(string install, LastReading? r, Problem problem, string note, bool includeSentence, string email)
+    public static Dictionary<string, string?> ReportBody(string install, LastReading? reading, Problem problem, string note, bool includeSentence, string email)
     {
         // Without a reading, app and mode fall back to "Nordaren" and "feedback" and origin to an
         // empty string, so every key is always present.
@@ -67,10 +67,10 @@ internal static class Feedback
         {
             ["install"] = install,
             ["source"] = "windows",
-            ["app"] = r?.AppName ?? "Nordaren",
+            ["app"] = reading?.AppName ?? "Nordaren",
             ["problem"] = Code(problem),
-            ["mode"] = r?.Mode ?? "feedback",
-            ["origin"] = r?.Origin ?? "",
+            ["mode"] = reading?.Mode ?? "feedback",
+            ["origin"] = reading?.Origin ?? "",
             ["version"] = DashboardWindow.Version
         };
         var text = note.Trim();
@@ -78,7 +78,7 @@ internal static class Feedback
         // characters.
         if (text.Length > 0) body["note"] = text.Length > 1000 ? text[..1000] : text;
         // The sentence goes only when asked for and known, cut to 400 characters.
-        if (includeSentence && r?.FirstSentence is { } s) body["sentence"] = s.Length > 400 ? s[..400] : s;
+        if (includeSentence && reading?.FirstSentence is { } s) body["sentence"] = s.Length > 400 ? s[..400] : s;
         var address = email.Trim();
         // An address counts only if it has an '@' and is cut to 254 characters; anything else is
         // silently dropped.

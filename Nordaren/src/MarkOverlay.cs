@@ -50,11 +50,11 @@ internal sealed class MarkOverlay : Window
         Content = _canvas;
         // The handle is made now rather than at the first Show: the first sentence starts listening
         // for the wheel before any marks are drawn, and Listen needs the handle.
-        SourceInitialized += OnLoaded;
+        SourceInitialized += OnHandleCreated;
         new WindowInteropHelper(this).EnsureHandle();
     }
 
-    private void OnLoaded(object sender, EventArgs e)
+    private void OnHandleCreated(object sender, EventArgs e)
     {
         _hwnd = new WindowInteropHelper(this).Handle;
         // NOACTIVATE keeps focus in the text being read, TOOLWINDOW keeps the overlay off the

@@ -148,11 +148,11 @@ internal sealed class NoticeWindow : Window
         var handle = new WindowInteropHelper(this).Handle;
         // WS_EX_NOACTIVATE keeps focus away even on click, which ShowActivated alone does not
         // cover; WS_EX_TOOLWINDOW hides it from Alt+Tab.
-        var ex = Native.GetWindowLongPtr(handle, Native.GWL_EXSTYLE)
+        var exStyle = Native.GetWindowLongPtr(handle, Native.GWL_EXSTYLE)
             | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW;
         // Click-through when nothing on it needs the click.
-        if (!_clickable) ex |= Native.WS_EX_TRANSPARENT;
-        Native.SetWindowLongPtr(handle, Native.GWL_EXSTYLE, ex);
+        if (!_clickable) exStyle |= Native.WS_EX_TRANSPARENT;
+        Native.SetWindowLongPtr(handle, Native.GWL_EXSTYLE, exStyle);
     }
 
     protected override void OnContentRendered(EventArgs e)

@@ -116,10 +116,10 @@ internal sealed class PictureBoard
                 // A piece's range is relative to its run, so the run's Base turns it into an
                 // offset in the line's text.
                 var absolute = runs[piece.Run].Base + piece.Range.Location;
-                if (PictureLine.Box(new Range16(absolute, piece.Range.Length), placed.Words) is not { } p
-                    || !MarkGeometry.Plausible(p, Bounds))
+                if (PictureLine.Box(new Range16(absolute, piece.Range.Length), placed.Words) is not { } box
+                    || !MarkGeometry.Plausible(box, Bounds))
                 { miss = "odd box"; break; }
-                if (MarkGeometry.Drawable(p, new[] { Bounds }, Array.Empty<ScreenRect>(), 0.6) is not { } drawable)
+                if (MarkGeometry.Drawable(box, new[] { Bounds }, Array.Empty<ScreenRect>(), 0.6) is not { } drawable)
                 { miss = "out of view"; break; }
                 boxes.Add(drawable);
             }

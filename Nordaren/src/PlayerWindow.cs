@@ -147,7 +147,7 @@ sealed class PlayerWindow : Window
         _status.Text = state == ReadingState.Preparing ? "Finding the text…"
             : state == ReadingState.Paused ? "Paused"
             : _app.QueuePlaying is not null ? "Reading your queue"
-            : _app.ReadingApp is { } a ? $"Reading {a}" : "Reading";
+            : _app.ReadingApp is { } appName ? $"Reading {appName}" : "Reading";
 
         // Transport controls only make sense once there is something to step through, so they stay
         // collapsed while preparing and idle; Stop stays available except when idle.

@@ -7,7 +7,7 @@ using System.Windows.Media.Animation;
 
 namespace Nordaren;
 
-// Long-reading mark (@OD-hdc): four coral bars easing scale-Y out of phase — breath, not motion
+// Long-reading mark: four coral bars easing scale-Y out of phase — breath, not motion
 // graphics. Animates only while visible and when the OS allows client-area animation; each bar
 // returns to its rest height when it stops.
 public sealed class PlayingBars : StackPanel

@@ -119,11 +119,11 @@ internal static class PremiumSpeech
             {
                 // A reply cut off before its last word comes out here.
                 await using var stream = await reply.Content.ReadAsStreamAsync(ct);
-                int n2;
-                while ((n2 = await stream.ReadAsync(buffer, ct)) > 0)
+                int read;
+                while ((read = await stream.ReadAsync(buffer, ct)) > 0)
                 {
                     List<TimedPiece> done;
-                    try { done = reader.Take(buffer.AsSpan(0, n2)); }
+                    try { done = reader.Take(buffer.AsSpan(0, read)); }
                     catch (TimedSpeechException) { throw new IOException("The premium voice's answer couldn't be read."); }
                     foreach (var chunk in done)
                     {
@@ -146,8 +146,8 @@ internal static class PremiumSpeech
             else
             {
                 await using var stream = await reply.Content.ReadAsStreamAsync(ct);
-                int n2;
-                while ((n2 = await stream.ReadAsync(buffer, ct)) > 0) deliver(buffer[..n2]);
+                int read;
+                while ((read = await stream.ReadAsync(buffer, ct)) > 0) deliver(buffer[..read]);
             }
         }
 

@@ -19,7 +19,7 @@ internal static class ScreenReading
 
     internal static bool Enabled = true;
 
-    /// <summary>Causes TextFromPointer declines that a screen read may retry.</summary>
+    /// <summary>Causes Uia.Find declines that a screen read may retry.</summary>
     private static readonly HashSet<string> Rescued = new()
     {
         "pointer on a picture",
@@ -98,21 +98,21 @@ internal static class ScreenReading
             }
 
             var request = automation.CreateCacheRequest();
-            request.AddProperty(30001 /* BoundingRectangle */);
-            var conditions = ControlTypes.Select(type => automation.CreatePropertyCondition(30003, type)).ToArray();
+            request.AddProperty(UIA_PropertyIds.UIA_BoundingRectanglePropertyId);
+            var conditions = ControlTypes.Select(type => automation.CreatePropertyCondition(UIA_PropertyIds.UIA_ControlTypePropertyId, type)).ToArray();
             var found = element.FindAllBuildCache(TreeScope.TreeScope_Descendants,
                 automation.CreateOrConditionFromArray(conditions), request);
             // Controls covering 40% or more of the area are probably containers or big edit
             // surfaces holding the content itself. Removing their text would remove the text being
             // read.
-            var region = target.Area.Width * target.Area.Height * 0.4;
+            var limit = target.Area.Width * target.Area.Height * 0.4;
             for (var i = 0; i < (found?.Length ?? 0); i += 1)
             {
                 var box = found!.GetElement(i).CachedBoundingRectangle;
                 // Control bounds are clipped to the area, so only the visible part of a control is
                 // compared with the 40% limit.
                 var control = ScreenRect.FromEdges(box.left, box.top, box.right, box.bottom).Intersect(target.Area);
-                if (!control.IsEmpty && control.Width * control.Height < region)
+                if (!control.IsEmpty && control.Width * control.Height < limit)
                 {
                     result.Add(control);
                 }
@@ -292,7 +292,7 @@ internal static class ScreenReading
         for (var step = 0; above != 0 && step < 500; above = GetWindow(above, GW_HWNDPREV), step += 1)
         {
             if (IsWindowVisible(above) && !IsIconic(above) && !Cloaked(above) &&
-                (Native.GetWindowLongPtr(above, -20 /* GWL_EXSTYLE */) & 0x20 /* WS_EX_TRANSPARENT */) == 0)
+                (Native.GetWindowLongPtr(above, Native.GWL_EXSTYLE) & Native.WS_EX_TRANSPARENT) == 0)
             {
                 var part = WindowRect(above).Intersect(area);
                 if (!part.IsEmpty)

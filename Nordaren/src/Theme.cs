@@ -30,13 +30,13 @@ internal static class Theme
     /// Layer the dark palette over the resource dictionary when <paramref name="dark"/>
     /// is true or, if it is unset, when the system theme is dark; otherwise leave it as is.
     /// </summary>
-    public static void Apply(System.Windows.ResourceDictionary r, bool? dark = null)
+    public static void Apply(System.Windows.ResourceDictionary resources, bool? dark = null)
     {
         if (!dark ?? !IsDark) return;
         // Unpacks 0xRRGGBB by shifting and truncating to byte, e.g. 0xFF7A66 gives red 255, green
         // 122, blue 102.
         void Set(string key, uint rgb) =>
-            r[key] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(
+            resources[key] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(
                 (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
         Set("Page", 0x14171F);
         Set("Card", 0x1E222C);
@@ -59,7 +59,7 @@ internal static class Theme
         Set("Good", 0x5FCB94);
         // Hover is the one translucent entry, about 6% white, so it tints whatever surface sits
         // beneath it.
-        r["Hover"] = new System.Windows.Media.SolidColorBrush(
+        resources["Hover"] = new System.Windows.Media.SolidColorBrush(
             System.Windows.Media.Color.FromArgb(0x0F, 0xFF, 0xFF, 0xFF));
     }
 }
